@@ -1,0 +1,32 @@
+using MelsaVex.Helper.DataObject;
+using MelsaVex.Helper.Logger;
+using MelsaVex.Helper.Security;
+using MelsaVex.Helper.Setting;
+using MelsaVex.Helper.Constant;
+using MelsaVex.Provider.QueryProvider;
+
+namespace MelsaVex.Compliance
+{
+    class HDEncryptionComplianceRule : IComplianceRule
+    {
+        #region IComplianceRule Members
+
+        public void Load()
+        {
+        }
+
+        public void Save()
+        {
+        }
+
+        public ComplianceRuleLevel Check(string machineId)
+        {
+            // Always UNKNOWN: this rule never rates a machine.
+            ComplianceRuleLevel level = ComplianceRuleLevel.UNKNOWN;
+            return level;
+        }
+        #endregion
+
+        private ISBNHULogger logger = ISBNHULogger.GetLogger();
+    }
+}
