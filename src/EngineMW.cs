@@ -5,7 +5,6 @@ using System.Threading;
 using MelsaVex.Discovery;
 using MelsaVex.Provider.Event;
 using MelsaVex.Provider.QueryProvider.SysRegistry;
-using MelsaVex.Helper.AMTSpec;
 
 
 namespace MelsaVex

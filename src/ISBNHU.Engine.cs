@@ -3,7 +3,6 @@ using System.Collections ;
 using System.Net ;
 using MelsaVex.DataCache ;
 using MelsaVex.Helper.DataObject ;
-using MelsaVex.Helper.Exceptions ;
 using MelsaVex.Helper.Logger ;
 using MelsaVex.Helper.Utility ;
 using MelsaVex.Provider.Credential ;
@@ -17,7 +16,7 @@ namespace MelsaVex {
         public ArrayList unsupportList;
 
         public ComplanceRuleCheckResult() {
-            level = ComplianceRuleLevel.UncheckedLevel;
+            level = ComplianceRuleLevel.Gray;
             warningList = new ArrayList();
             violationList = new ArrayList();
             unsupportList = new ArrayList();
@@ -158,7 +157,7 @@ namespace MelsaVex {
                         ecm.AddEndpointCredential(ecd);
                     }
                 } catch (Exception e) {
-                    ISBNHULogger.GetLogger().Log(ISBNHULogLevel.LOGLEVEL_ERROR, "ComplianceRuleEngine.Refresh", "{0}", e.Message);
+                    ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Error, "ComplianceRuleEngine.Refresh", "{0}", e.Message);
                 }
             }
         }
@@ -180,7 +179,7 @@ namespace MelsaVex {
                             allClient.Add(info);
                         }
                     } catch (Exception ex) {
-                        ISBNHULogger.GetLogger().Log(ISBNHULogLevel.LOGLEVEL_WARNING, "ComplianceRuleEngine.GetAllClients", "{0}, {1}", ex.GetType(), ex.Message);
+                        ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Warning, "ComplianceRuleEngine.GetAllClients", "{0}, {1}", ex.GetType(), ex.Message);
                     }
                 }
             }
@@ -192,7 +191,7 @@ namespace MelsaVex {
         /// or when the check throws.
         /// </summary>
         public ComplianceRuleLevel GetRuleLevel(string machineId, ComplianceRuleType type) {
-            ComplianceRuleLevel level = ComplianceRuleLevel.UncheckedLevel;
+            ComplianceRuleLevel level = ComplianceRuleLevel.Gray;
             lock (lockThis) {
                 if (complianceRules.ContainsKey(type)) {
                     // Get rule.
@@ -203,7 +202,7 @@ namespace MelsaVex {
                         try {
                             level = rule.Check(machineId);
                         } catch (Exception e) {
-                            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.LOGLEVEL_WARNING, "ComplianceRuleEngine", "GetRuleLevel Failed: {0}:{1}:{2}", machineId, type.ToString(), e.Message);
+                            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Warning, "ComplianceRuleEngine", "GetRuleLevel Failed: {0}:{1}:{2}", machineId, type.ToString(), e.Message);
                         }
                     }
                 }
@@ -224,7 +223,7 @@ namespace MelsaVex {
                     Compliance.IComplianceRule rule = complianceRules[type] as Compliance.IComplianceRule;
 
                     // Check rule for each machine.
-                    checkResult.level = ComplianceRuleLevel.OkLevel;
+                    checkResult.level = ComplianceRuleLevel.Green;
                     foreach (EndpointDataInfo info in GetAllClients()) {
                         string machineId = GetMachineId(info.baseInfo);
                         if (machineId != "") {
@@ -232,24 +231,24 @@ namespace MelsaVex {
                                 ComplianceRuleLevel levelForEachMachine = rule.Check(machineId);
                                 // ViolationLevel always wins the overall level. A later warning
                                 // cannot lower it.
-                                if (levelForEachMachine == ComplianceRuleLevel.ViolationLevel) {
+                                if (levelForEachMachine == ComplianceRuleLevel.Red) {
                                     checkResult.level = levelForEachMachine;
                                     checkResult.violationList.Add(info.baseInfo);
                                     continue;
-                                } else if (levelForEachMachine == ComplianceRuleLevel.WarningLevel) {
+                                } else if (levelForEachMachine == ComplianceRuleLevel.Yellow) {
                                     // A warning only raises the level from OkLevel. It never
                                     // overwrites a violation found earlier.
-                                    if (checkResult.level != ComplianceRuleLevel.ViolationLevel) {
+                                    if (checkResult.level != ComplianceRuleLevel.Red) {
                                         checkResult.level = levelForEachMachine;
                                     }
                                     checkResult.warningList.Add(info.baseInfo);
                                     continue;
-                                } else if (levelForEachMachine == ComplianceRuleLevel.UnsupportLevel) {
+                                } else if (levelForEachMachine == ComplianceRuleLevel.NotSupport) {
                                     checkResult.unsupportList.Add(info.baseInfo);
                                     continue;
                                 }
                             } catch (Exception e) {
-                                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.LOGLEVEL_WARNING, "ComplianceRuleEngine", "CheckRule Failed: {0}:{1}", type.ToString(), e.Message);
+                                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Warning, "ComplianceRuleEngine", "CheckRule Failed: {0}:{1}", type.ToString(), e.Message);
                             }
                         }
                     }
@@ -263,28 +262,28 @@ namespace MelsaVex {
         /// in case a violation follows. The result is OkLevel when there are no clients.
         /// </summary>
         public ComplianceRuleLevel GetRuleLevel(ComplianceRuleType type) {
-            ComplianceRuleLevel level = ComplianceRuleLevel.UncheckedLevel;
+            ComplianceRuleLevel level = ComplianceRuleLevel.Gray;
             lock (lockThis) {
                 if (complianceRules.ContainsKey(type)) {
                     // Get rule.
                     Compliance.IComplianceRule rule = complianceRules[type] as Compliance.IComplianceRule;
 
                     // Check rule for each machine.
-                    level = ComplianceRuleLevel.OkLevel;
+                    level = ComplianceRuleLevel.Green;
                     foreach (EndpointDataInfo info in GetAllClients()) {
                         string machineId = GetMachineId(info.baseInfo);
                         if (machineId != "") {
                             try {
                                 ComplianceRuleLevel levelForEachMachine = rule.Check(machineId);
-                                if (levelForEachMachine == ComplianceRuleLevel.ViolationLevel) {
-                                    level = ComplianceRuleLevel.ViolationLevel;
+                                if (levelForEachMachine == ComplianceRuleLevel.Red) {
+                                    level = ComplianceRuleLevel.Red;
                                     break;
-                                } else if (levelForEachMachine == ComplianceRuleLevel.WarningLevel) {
-                                    level = ComplianceRuleLevel.WarningLevel;
+                                } else if (levelForEachMachine == ComplianceRuleLevel.Yellow) {
+                                    level = ComplianceRuleLevel.Yellow;
                                     continue;
                                 }
                             } catch (Exception e) {
-                                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.LOGLEVEL_WARNING, "ComplianceRuleEngine", "GetRuleLevel Failed: {0}:{1}", type.ToString(), e.Message);
+                                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Warning, "ComplianceRuleEngine", "GetRuleLevel Failed: {0}:{1}", type.ToString(), e.Message);
                             }
                         }
                     }
@@ -309,11 +308,11 @@ namespace MelsaVex {
                         if (machineId != "") {
                             try {
                                 ComplianceRuleLevel levelForEachMachine = rule.Check(machineId);
-                                if (levelForEachMachine == ComplianceRuleLevel.ViolationLevel || levelForEachMachine == ComplianceRuleLevel.WarningLevel) {
+                                if (levelForEachMachine == ComplianceRuleLevel.Red || levelForEachMachine == ComplianceRuleLevel.Yellow) {
                                     warningList.Add(info.baseInfo);
                                 }
                             } catch (Exception e) {
-                                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.LOGLEVEL_WARNING, "ComplianceRuleEngine", "GetRuleWarningList Failed: {0}:{1}", type.ToString(), e.Message);
+                                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Warning, "ComplianceRuleEngine", "GetRuleWarningList Failed: {0}:{1}", type.ToString(), e.Message);
                             }
                         }
                     }
@@ -339,11 +338,11 @@ namespace MelsaVex {
                         if (machineId != "") {
                             try {
                                 ComplianceRuleLevel levelForEachMachine = rule.Check(machineId);
-                                if (levelForEachMachine == ComplianceRuleLevel.UnsupportLevel) {
+                                if (levelForEachMachine == ComplianceRuleLevel.NotSupport) {
                                     warningList.Add(info.baseInfo);
                                 }
                             } catch (Exception e) {
-                                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.LOGLEVEL_WARNING, "ComplianceRuleEngine", "GetRuleUnsupportList Failed: {0}:{1}", type.ToString(), e.Message);
+                                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Warning, "ComplianceRuleEngine", "GetRuleUnsupportList Failed: {0}:{1}", type.ToString(), e.Message);
                             }
                         }
                     }

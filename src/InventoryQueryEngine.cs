@@ -14,7 +14,6 @@ using MelsaVex.Provider.QueryProvider;
 using MelsaVex.DataCache;
 using MelsaVex.Client.Inventory;
 
-using MelsaVex.Helper;
 using MelsaVex.Helper.Constant;
 using MelsaVex.Helper.DataObject;
 using MelsaVex.Helper.MessageHistory;
@@ -72,7 +71,7 @@ namespace MelsaVex
 
             public ComplianceRuleLevelChangeArgs()
             {
-                Level = ComplianceRuleLevel.COMPLIANCE_RULE_LEVEL_UNKNOWN;
+                Level = ComplianceRuleLevel.Gray;
             }
         }
         public class AmtFeatureChangeArgs : EventArgs
@@ -638,10 +637,10 @@ namespace MelsaVex
                 foreach (EndpointDataInfo machine in machinelist)
                 {
                     #region Clear record in "VPro-PowerUsage" inventory
-                    InventoryQueryResult qr = InventoryQueryResult.OK;
+                    InventoryQueryResult qr = InventoryQueryResult.Success;
                     String powerUsageData = String.Empty;
                     qr = QueryDataField(machine.baseInfo.machineId, InventoryTypeConstant.VPRO, DataFieldConstant.PowerUsage, ref powerUsageData);
-                    if ((qr == InventoryQueryResult.OK) && (!String.IsNullOrEmpty(powerUsageData)))
+                    if ((qr == InventoryQueryResult.Success) && (!String.IsNullOrEmpty(powerUsageData)))
                     {
                         PowerComplianceObject powerObj = ComplianceBaseObject.Deserialize(typeof(PowerComplianceObject), powerUsageData) as PowerComplianceObject;
                         if (powerObj != null)
@@ -665,7 +664,7 @@ namespace MelsaVex
                                         DataFieldConstant.USBBlocking, 
                                         ref usbBlockingData);
 
-                    if ((qr == InventoryQueryResult.OK) && (!String.IsNullOrEmpty(usbBlockingData)))
+                    if ((qr == InventoryQueryResult.Success) && (!String.IsNullOrEmpty(usbBlockingData)))
                     {
                         UsbBlockingComplianceObject usbBlockingObj = ComplianceBaseObject.Deserialize(typeof(UsbBlockingComplianceObject), usbBlockingData) as UsbBlockingComplianceObject;
                         if ((usbBlockingObj != null) && (!String.IsNullOrEmpty(usbBlockingObj.warningMessageList)))
@@ -717,7 +716,7 @@ namespace MelsaVex
                     #region Clear record in "VPro-SecurityAppMonitor" inventory
                     String securityAppMonitorData = String.Empty;
                     qr = QueryDataField(machine.baseInfo.machineId, InventoryTypeConstant.VPRO, DataFieldConstant.SecurityAppMonitor, ref securityAppMonitorData);
-                    if ((qr == InventoryQueryResult.OK) && (!String.IsNullOrEmpty(securityAppMonitorData)))
+                    if ((qr == InventoryQueryResult.Success) && (!String.IsNullOrEmpty(securityAppMonitorData)))
                     {
                         SecurityAppMonitorComplianceObject appMonitorObj = ComplianceBaseObject.Deserialize(typeof(SecurityAppMonitorComplianceObject), securityAppMonitorData) as SecurityAppMonitorComplianceObject;
                         if ((appMonitorObj != null) && (appMonitorObj.appMonitorConfig != null))
@@ -751,7 +750,7 @@ namespace MelsaVex
                     #region Clear record in "SecurityAppMonitor.AMT-EventLog" inventory
                     Hashtable result = new Hashtable();
                     qr = QueryInventoryType(machine.baseInfo.machineId, InventoryTypeConstant.AMTEventLog, ref result);
-                    if ((qr == InventoryQueryResult.OK) && 
+                    if ((qr == InventoryQueryResult.Success) && 
                         (result[DataFieldConstant.AMT_WatchDog_Log] != null))
                     {
                         AMTEventLogComplianceObject eventlogObj = ComplianceBaseObject.Deserialize(typeof(AMTEventLogComplianceObject), result[DataFieldConstant.AMT_WatchDog_Log].ToString())
@@ -807,11 +806,11 @@ namespace MelsaVex
 
                 foreach (EndpointDataInfo machine in machines)
                 {
-                    InventoryQueryResult qr = InventoryQueryResult.OK;
+                    InventoryQueryResult qr = InventoryQueryResult.Success;
 
                     Hashtable result = new Hashtable();
                     qr = dataCache.QueryInventoryType(machine.baseInfo.machineId, InventoryTypeConstant.AMTEventLog, ref result);
-                    if ((qr == InventoryQueryResult.OK) &&
+                    if ((qr == InventoryQueryResult.Success) &&
                         (result[DataFieldConstant.AMT_WatchDog_Log] != null))
                     {
                         AMTEventLogComplianceObject eventlogObj = ComplianceBaseObject.Deserialize(typeof(AMTEventLogComplianceObject), result[DataFieldConstant.AMT_WatchDog_Log].ToString())
@@ -900,17 +899,17 @@ namespace MelsaVex
             if (e.State == ServiceState.Started)
             {
                 eventInfo.eventInfoID = BalloonEventFormatID.ITDServiceStarted;
-                eventInfo.eventSeverity = enumEventSeverity.POSITIVE;
+                eventInfo.eventSeverity = enumEventSeverity.OK;
             }
             else if (e.State == ServiceState.Stopped)
             {
                 eventInfo.eventInfoID = BalloonEventFormatID.ITDServiceStopped;
-                eventInfo.eventSeverity = enumEventSeverity.CRITICAL;
+                eventInfo.eventSeverity = enumEventSeverity.Critical;
             }
             else if (e.State == ServiceState.SystemPowerOff)
             {
                 eventInfo.eventInfoID = BalloonEventFormatID.ITDEndpointPowerOff;
-                eventInfo.eventSeverity = enumEventSeverity.POSITIVE;
+                eventInfo.eventSeverity = enumEventSeverity.OK;
             }
 
             // The url slot carries the host name, or the IP when the name is empty, for the
@@ -981,7 +980,7 @@ namespace MelsaVex
         /// </summary>
         public static ComplianceRuleLevel EvaluateComplianceRuleLevel()
         {
-            ComplianceRuleLevel worstRule = ComplianceRuleLevel.COMPLIANCE_RULE_LEVEL_UNKNOWN;
+            ComplianceRuleLevel worstRule = ComplianceRuleLevel.Gray;
             ArrayList machines = m_ComlianceRuleEngine.GetAllClients();
 
             foreach (EndpointDataInfo machine in machines)
@@ -995,7 +994,7 @@ namespace MelsaVex
 
                 // Checked after each machine, so later machines are skipped once CRITICAL is
                 // reached.
-                if (worstRule == ComplianceRuleLevel.COMPLIANCE_RULE_LEVEL_CRITICAL)
+                if (worstRule == ComplianceRuleLevel.Red)
                 {
                     break;
                 }
@@ -1015,7 +1014,7 @@ namespace MelsaVex
             {
                 return PlatformSKU.IsUsageAvailable(info.platformSKU, usage);
             }
-            return PSkuErrorCode.OK;
+            return PSkuErrorCode.SkuSupported;
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using MelsaVex.Helper.DataObject;
 using MelsaVex.Helper.Logger;
-using MelsaVex.Helper.Security;
 using MelsaVex.Helper.Setting;
 using MelsaVex.Helper.Constant;
 using MelsaVex.Provider.QueryProvider;
@@ -82,7 +81,7 @@ namespace MelsaVex.Compliance
 
         public ComplianceRuleLevel Check(string machineId)
         {
-            ComplianceRuleLevel level = ComplianceRuleLevel.UNKNOWN;
+            ComplianceRuleLevel level = ComplianceRuleLevel.Gray;
 
             InventoryQueryEngine inventoryQueryEngine = InventoryQueryEngine.GetInventoryQueryEngine();
 
@@ -101,13 +100,13 @@ namespace MelsaVex.Compliance
             // Checked after the first query, so a stopped service rates off whatever it returned.
             if (ComplianceHelper.IsITDirectorServiceStopped(machineId))
             {
-                level = ComplianceRuleLevel.OFF;
+                level = ComplianceRuleLevel.Gray;
                 return level;
             }
 
             bool bHasITDBackupConfig = false;
 
-            if (result == InventoryQueryResult.SUCCESS || result == InventoryQueryResult.CACHE)
+            if (result == InventoryQueryResult.Success || result == InventoryQueryResult.CACHE)
             {
                 BackupComplianceObject obj = ComplianceBaseObject.Deserialize(typeof(BackupComplianceObject), dataContent) as BackupComplianceObject;
                 if (obj != null)
@@ -116,7 +115,7 @@ namespace MelsaVex.Compliance
                     // Windows backup check.
                     if (obj.GetVersion() == "1.0" || obj.GetVersion() == "1.5")
                     {
-                        level = ComplianceRuleLevel.UNKNOWN;
+                        level = ComplianceRuleLevel.Gray;
 
                         bHasITDBackupConfig = true;
                     }
@@ -144,7 +143,7 @@ namespace MelsaVex.Compliance
 
                             if (backupInfo.isSupported == false)
                             {
-                                level = ComplianceRuleLevel.UNKNOWN;  //should exclude this computer.
+                                level = ComplianceRuleLevel.Gray;  //should exclude this computer.
                                 return level;
                             }
 
@@ -175,23 +174,23 @@ namespace MelsaVex.Compliance
                             }
                             if (bHasSuccceed)
                             {
-                                level = ComplianceRuleLevel.NORMAL;
+                                level = ComplianceRuleLevel.Green;
                             }
                             else if (bSeamlessBackupEventFound)
                             {
                                 // An old success and no success at all both rate ERROR.
-                                level = ComplianceRuleLevel.ERROR;
+                                level = ComplianceRuleLevel.Red;
                             }
                             else
                             {
-                                level = ComplianceRuleLevel.ERROR;
+                                level = ComplianceRuleLevel.Red;
                             }
                         }
                     }
                 }
                 else
                 {
-                    level = ComplianceRuleLevel.NORMAL;
+                    level = ComplianceRuleLevel.Green;
                 }
             }
 

@@ -1,6 +1,5 @@
 using MelsaVex.Helper.DataObject;
 using MelsaVex.Helper.Logger;
-using MelsaVex.Helper.Security;
 using MelsaVex.Helper.Setting;
 using MelsaVex.Helper.Constant;
 using MelsaVex.Provider.QueryProvider;
@@ -28,7 +27,7 @@ namespace MelsaVex.Compliance
             {
                 if (baseInfo.amtCapacity == AMTCapability.Configured && baseInfo.isOnline)
                 {
-                    if (!baseInfo.powerOn && baseInfo.amtPowerState == AMTPowerState.Power_Off)
+                    if (!baseInfo.powerOn && baseInfo.amtPowerState == AMTPowerstate.PowerOff)
                     {
                         result = true;
                     }

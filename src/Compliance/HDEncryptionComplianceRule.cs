@@ -1,6 +1,5 @@
 using MelsaVex.Helper.DataObject;
 using MelsaVex.Helper.Logger;
-using MelsaVex.Helper.Security;
 using MelsaVex.Helper.Setting;
 using MelsaVex.Helper.Constant;
 using MelsaVex.Provider.QueryProvider;
@@ -22,7 +21,7 @@ namespace MelsaVex.Compliance
         public ComplianceRuleLevel Check(string machineId)
         {
             // Always UNKNOWN: this rule never rates a machine.
-            ComplianceRuleLevel level = ComplianceRuleLevel.UNKNOWN;
+            ComplianceRuleLevel level = ComplianceRuleLevel.Gray;
             return level;
         }
         #endregion

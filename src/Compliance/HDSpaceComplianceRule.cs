@@ -1,7 +1,6 @@
 using System ;
 using MelsaVex.Helper.Constant ;
 using MelsaVex.Helper.DataObject ;
-using MelsaVex.Helper.Exceptions ;
 using MelsaVex.Helper.Logger ;
 using MelsaVex.Helper.Setting ;
 using MelsaVex.Helper.Utility ;
@@ -38,13 +37,13 @@ namespace MelsaVex.Compliance {
         /// in none of the engine's lists.
         /// </summary>
         public ComplianceRuleLevel Check(string machineId) {
-            ComplianceRuleLevel level = ComplianceRuleLevel.UncheckedLevel;
+            ComplianceRuleLevel level = ComplianceRuleLevel.Gray;
             InventoryQueryEngine engine = InventoryQueryEngine.GetInventoryQueryEngine();
 
             #region "Check Product Key Support"
 
             PSkuErrorCode rCode = engine.IsUsageAvailable(machineId, ITDUsage.HDUsage);
-            if (rCode != PSkuErrorCode.IsSupported) {
+            if (rCode != PSkuErrorCode.SkuSupported) {
                 return level;
             }
 
@@ -53,7 +52,7 @@ namespace MelsaVex.Compliance {
             string percentFreeSpace = "";
             InventoryQueryResult iResult = engine.QueryDataField(machineId, InventoryTypeConstant.HDUsage, DataFieldConstant.PercentFreeSpace, ref percentFreeSpace);
             // ContentError is still parsed, since the field may hold a usable value anyway.
-            if (iResult == InventoryQueryResult.Succeed || iResult == InventoryQueryResult.ContentError) {
+            if (iResult == InventoryQueryResult.Success || iResult == InventoryQueryResult.ContentError) {
                 if (percentFreeSpace != "") {
                     try {
                         // A non-integer value is logged and leaves UncheckedLevel. An
@@ -62,12 +61,12 @@ namespace MelsaVex.Compliance {
                         // Strictly below the threshold fails: with a threshold of 20, a value of
                         // 20 is OkLevel and 19 is ViolationLevel.
                         if (ret < hdPercentFreeSpace) {
-                            level = ComplianceRuleLevel.ViolationLevel;
+                            level = ComplianceRuleLevel.Red;
                         } else {
-                            level = ComplianceRuleLevel.OkLevel;
+                            level = ComplianceRuleLevel.Green;
                         }
                     } catch (FormatException e) {
-                        logger.Log(ISBNHULogLevel.LOGLEVEL_ERROR, "HDSpaceComplianceRule", "{0}", e.Message);
+                        logger.Log(ISBNHULogLevel.Error, "HDSpaceComplianceRule", "{0}", e.Message);
                     }
                 }
             }

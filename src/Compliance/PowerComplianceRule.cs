@@ -30,7 +30,7 @@ namespace MelsaVex.Compliance
 
         public ComplianceRuleLevel Check(string machineId)
         {
-            ComplianceRuleLevel level = ComplianceRuleLevel.UNKNOWN;
+            ComplianceRuleLevel level = ComplianceRuleLevel.Gray;
 
             InventoryQueryEngine inventoryQueryEngine = InventoryQueryEngine.GetInventoryQueryEngine();
 
@@ -49,34 +49,34 @@ namespace MelsaVex.Compliance
             // Checked after the query, so a stopped service rates off whatever the query returned.
             if (ComplianceHelper.IsITDirectorServiceStopped(machineId))
             {
-                level = ComplianceRuleLevel.OFF;
+                level = ComplianceRuleLevel.Gray;
                 return level;
             }
 
-            if (result == InventoryQueryResult.SUCCESS || result == InventoryQueryResult.CACHE)
+            if (result == InventoryQueryResult.Success || result == InventoryQueryResult.CACHE)
             {
                 // Unlike the USB rule, missing or unreadable data is a warning rather than
                 // UNKNOWN.
                 if (dataContent == "")
                 {
-                    return ComplianceRuleLevel.WARNING;
+                    return ComplianceRuleLevel.Yellow;
                 }
 
                 PowerComplianceObject obj = ComplianceBaseObject.Deserialize(typeof(PowerComplianceObject), dataContent) as PowerComplianceObject;
                 if (obj == null)
                 {
-                    return ComplianceRuleLevel.WARNING;
+                    return ComplianceRuleLevel.Yellow;
                 }
                 
                 if (obj.GetVersion() == "1.0" || obj.GetVersion() == "1.5")
                 {
                     if (obj.powerUsageConfig == null)
                     {
-                        level = ComplianceRuleLevel.WARNING;
+                        level = ComplianceRuleLevel.Yellow;
                     }
                     else
                     {
-                        level = ComplianceRuleLevel.NORMAL ;
+                        level = ComplianceRuleLevel.Green ;
                         try 
                         {
                             ArrayList warningMessageList = obj.GetMessageList();
@@ -93,14 +93,14 @@ namespace MelsaVex.Compliance
                                 {
                                     // The first error ends the scan; warnings keep scanning in
                                     // case a later message is an error.
-                                    if (warningmsg.eventSeverityForUsage == enumEventSeverity.EVENT_ERROR)
+                                    if (warningmsg.eventSeverityForUsage == enumEventSeverity.Critical)
                                     {
-                                        level = ComplianceRuleLevel.ERROR;
+                                        level = ComplianceRuleLevel.Red;
                                         return level;
                                     }
-                                    else if (warningmsg.eventSeverityForUsage == enumEventSeverity.EVENT_WARNING)
+                                    else if (warningmsg.eventSeverityForUsage == enumEventSeverity.Warning)
                                     {
-                                        level = ComplianceRuleLevel.WARNING;
+                                        level = ComplianceRuleLevel.Yellow;
                                     }
                                 }
                             }
@@ -112,7 +112,7 @@ namespace MelsaVex.Compliance
                 }
                 else
                 {
-                    return ComplianceRuleLevel.UNKNOWN;
+                    return ComplianceRuleLevel.Gray;
                 }
             }
 

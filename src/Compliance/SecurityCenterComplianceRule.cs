@@ -234,7 +234,7 @@ namespace MelsaVex.Compliance
         /// <param name="eAppType">Firewall, AntiVirus, AntiSpyware</param>
         private ComplianceRuleLevel CheckSpecialSoftwareRule(string strAmtAppName, ApplicationType eAppType)
         {
-            ComplianceRuleLevel eDetectRule = ComplianceRuleLevel.Normal;
+            ComplianceRuleLevel eDetectRule = ComplianceRuleLevel.Green;
 
             int iCandidate = -1;
             ArrayList WmiAppStatus = null;
@@ -254,16 +254,16 @@ namespace MelsaVex.Compliance
                         // Normal rather than a failure. The bounds check keeps the cast below
                         // inside the list.
                         if (iCandidate < 0 || iCandidate >= objav.AntiViruseList.Count)
-                            return ComplianceRuleLevel.Normal;
+                            return ComplianceRuleLevel.Green;
 
                         AntiVirusInfo antiVir = (AntiVirusInfo)objav.AntiViruseList[iCandidate];
 
                         if (!antiVir.onAccessScanningEnabled)
-                            eDetectRule = ComplianceRuleLevel.Error;
+                            eDetectRule = ComplianceRuleLevel.Red;
                         else if (!antiVir.productUptoDate)
-                            eDetectRule = ComplianceRuleLevel.Warn;
+                            eDetectRule = ComplianceRuleLevel.Yellow;
                         else
-                            eDetectRule = ComplianceRuleLevel.Normal;
+                            eDetectRule = ComplianceRuleLevel.Green;
                     }
                 }
                 else if (eAppType == ApplicationType.Firewall)
@@ -274,14 +274,14 @@ namespace MelsaVex.Compliance
 
                         iCandidate = GetMostMatchedApplicationName(strAmtAppName, WmiAppStatus, eAppType);
                         if (iCandidate < 0 || iCandidate >= objfw.FirewallList.Count)
-                            return ComplianceRuleLevel.Normal;
+                            return ComplianceRuleLevel.Green;
 
                         ThirdPartyFirewallInfo firewall = (ThirdPartyFirewallInfo)objfw.FirewallList[iCandidate];
 
                         if (!firewall.enabled)
-                            eDetectRule = ComplianceRuleLevel.Error;
+                            eDetectRule = ComplianceRuleLevel.Red;
                         else
-                            eDetectRule = ComplianceRuleLevel.Normal;
+                            eDetectRule = ComplianceRuleLevel.Green;
                     }
                 }
                 else if (eAppType == ApplicationType.AntiSpyware)
@@ -292,22 +292,22 @@ namespace MelsaVex.Compliance
 
                         iCandidate = GetMostMatchedApplicationName(strAmtAppName, WmiAppStatus, eAppType);
                         if (iCandidate < 0 || iCandidate >= objas.AntiSpywareList.Count)
-                            return ComplianceRuleLevel.Normal;
+                            return ComplianceRuleLevel.Green;
 
                         AntiSpywareInfo antiSpy = (AntiSpywareInfo)objas.AntiSpywareList[iCandidate];
 
                         if (!antiSpy.productEnabled)
-                            eDetectRule = ComplianceRuleLevel.Error;
+                            eDetectRule = ComplianceRuleLevel.Red;
                         else if (!antiSpy.productUptoDate)
-                            eDetectRule = ComplianceRuleLevel.Warn;
+                            eDetectRule = ComplianceRuleLevel.Yellow;
                         else
-                            eDetectRule = ComplianceRuleLevel.Normal;
+                            eDetectRule = ComplianceRuleLevel.Green;
                     }
                 }
                 else
                 {
                     // An application type outside the three handled kinds gives Unknown.
-                    eDetectRule = ComplianceRuleLevel.Unknown;
+                    eDetectRule = ComplianceRuleLevel.Gray;
                 }
             }
             catch
@@ -328,11 +328,11 @@ namespace MelsaVex.Compliance
         /// <returns>Compliance level of the machine</returns>
         public ComplianceRuleLevel Check(string machineId)
         {
-            ComplianceRuleLevel eResult = ComplianceRuleLevel.Unknown;
+            ComplianceRuleLevel eResult = ComplianceRuleLevel.Gray;
             // Get inventory
             InventoryQueryEngine query = InventoryQueryEngine.GetInventoryQueryEngine();
-            bool bAmtIsUsageReady = (query.IsUsageAvailable(machineId, ITDUsage.USAGE_INTEL_AMT_HARDWARE) == PSkuErrorCode.None);
-            bool bITDIsUsageReady = (query.IsUsageAvailable(machineId, ITDUsage.USAGE_INTEL_ITD_SOFTWARE) == PSkuErrorCode.None);
+            bool bAmtIsUsageReady = (query.IsUsageAvailable(machineId, ITDUsage.USAGE_INTEL_AMT_HARDWARE) == PSkuErrorCode.SkuSupported);
+            bool bITDIsUsageReady = (query.IsUsageAvailable(machineId, ITDUsage.USAGE_INTEL_ITD_SOFTWARE) == PSkuErrorCode.SkuSupported);
             // Without either usage the result stays Unknown, and no inventory is read.
             if (!bAmtIsUsageReady && !bITDIsUsageReady)
                 return eResult;
@@ -343,14 +343,14 @@ namespace MelsaVex.Compliance
 
                 Hashtable resultTable = null;
 
-                InventoryQueryResult resultCode = query.QueryInventoryType(machineId, InventoryTypeConstant.SecurityCenter, out resultTable);
+                InventoryQueryResult resultCode = query.QueryInventoryType(machineId, InventoryTypeConstant.SecurityCenter, ref resultTable);
                 // A missing record is handled like success. An empty or null table then skips the
                 // security center checks, and eResult stays Unknown.
                 if (resultCode == InventoryQueryResult.Success || resultCode == InventoryQueryResult.NotAvailbleRecord)
                 {
                     if (bAmtIsUsageReady && resultTable != null && resultTable.Count > 0)
                     {
-                        eResult = ComplianceRuleLevel.Normal;
+                        eResult = ComplianceRuleLevel.Green;
                         if (bAutoUpdate)
                         {
                             // An empty value skips the check. A non-numeric value makes int.Parse
@@ -365,11 +365,11 @@ namespace MelsaVex.Compliance
                                 // leaves the level as it is.
                                 if (enumValue == 1)
                                 {
-                                    return ComplianceRuleLevel.Error;
+                                    return ComplianceRuleLevel.Red;
                                 }
                                 else if (enumValue == -1)
                                 {
-                                    eResult = ComplianceRuleLevel.Warn;
+                                    eResult = ComplianceRuleLevel.Yellow;
                                 }
                             }
                         }
@@ -387,10 +387,10 @@ namespace MelsaVex.Compliance
                                 {
                                     if (objfw.Status == FirewallStatus.OffForAllProfiles || objfw.Status == FirewallStatus.Conflict)
                                     {
-                                        return ComplianceRuleLevel.Error;
+                                        return ComplianceRuleLevel.Red;
                                     }
                                     else if (objfw.Status == FirewallStatus.SomeProfileOff)
-                                        eResult = ComplianceRuleLevel.Warn;
+                                        eResult = ComplianceRuleLevel.Yellow;
                                 }
                             }
                         }
@@ -403,14 +403,14 @@ namespace MelsaVex.Compliance
                             {
                                 if (objav.GetVersion() == "1.5" || objav.GetVersion() == "1.0")
                                 {
-                                    // Status values listed here return Error at once.
+                                    // No product or a disabled product returns Error at once.
                                     // EnabledNotUpToDate only lowers the result to Warn.
-                                    if (objav.Status == AntiVirusStatus.EnabledUpToDate || objav.Status == AntiVirusStatus.Disabled)
+                                    if (objav.Status == AntiVirusStatus.NoProduct || objav.Status == AntiVirusStatus.Disabled)
                                     {
-                                        return ComplianceRuleLevel.Error;
+                                        return ComplianceRuleLevel.Red;
                                     }
                                     else if (objav.Status == AntiVirusStatus.EnabledNotUpToDate)
-                                        eResult = ComplianceRuleLevel.Warn;
+                                        eResult = ComplianceRuleLevel.Yellow;
                                 }
                             }
                         }
@@ -423,12 +423,12 @@ namespace MelsaVex.Compliance
                             {
                                 if (objas.GetVersion() == "1.5" || objas.GetVersion() == "1.0")
                                 {
-                                    if (objas.Status == AntiSpywareStatus.EnabledUpToDate || objas.Status == AntiSpywareStatus.Disabled)
+                                    if (objas.Status == AntiSpywareStatus.NoProduct || objas.Status == AntiSpywareStatus.Disabled)
                                     {
-                                        return ComplianceRuleLevel.Error;
+                                        return ComplianceRuleLevel.Red;
                                     }
                                     else if (objas.Status == AntiSpywareStatus.EnabledNotUpToDate)
-                                        eResult = ComplianceRuleLevel.Warn;
+                                        eResult = ComplianceRuleLevel.Yellow;
                                 }
                             }
                         }
@@ -439,7 +439,7 @@ namespace MelsaVex.Compliance
                 // If ITD Service has been stopped, then compliant check should be 'Error'
                 if (ComplianceHelper.IsITDirectorServiceStopped(machineId))
                 {
-                    eResult = ComplianceRuleLevel.Error;
+                    eResult = ComplianceRuleLevel.Red;
 
                     // Do not do the following steps
                     return eResult;
@@ -447,7 +447,7 @@ namespace MelsaVex.Compliance
 
                 //ITD1.0 support antivirus/antispyware/anti rootkit and firewall WMI check, no need to check AMT event log if so
                 //Check antivirus,antispyware firewall state from amt
-                if (machine.itdVersion == "1.0" || machine.platform != PlatformType.Desktop)
+                if (machine.itdVersion == "1.0" || machine.machineType != EndpointType.Desktop)
                 {
                     return eResult;
                 }
@@ -461,7 +461,7 @@ namespace MelsaVex.Compliance
                     // is Error.
                     if (!PlatformSKU.IsLmsEnabled(machine.platformSKU))
                     {
-                        eResult = ComplianceRuleLevel.Error;
+                        eResult = ComplianceRuleLevel.Red;
                         return eResult;
                     }
                 }
@@ -473,19 +473,19 @@ namespace MelsaVex.Compliance
                     switch (PlatformSKU.GetAmtErrorCode(machine.platformSKU))
                     {
                         case AmtErrorCode.MEDisabled_ME_NOT_FOUND:
-                            eResult = ComplianceRuleLevel.Error;
+                            eResult = ComplianceRuleLevel.Red;
                             break;
                         case AmtErrorCode.MEDisabled_ME_INTERFACE_NOT_FOUND:
-                            eResult = ComplianceRuleLevel.Error;
+                            eResult = ComplianceRuleLevel.Red;
                             break;
                         case AmtErrorCode.MEDisabled_AMT_NOT_SUPPROT:
-                            eResult = ComplianceRuleLevel.Error;
+                            eResult = ComplianceRuleLevel.Red;
                             break;
                         case AmtErrorCode.MEDisabled_NOT_ENABLED:
-                            eResult = ComplianceRuleLevel.Error;
+                            eResult = ComplianceRuleLevel.Red;
                             break;
                         case AmtErrorCode.MEDisabled_UNPROVISIONED:
-                            eResult = ComplianceRuleLevel.Warn;
+                            eResult = ComplianceRuleLevel.Yellow;
                             break;
                         case AmtErrorCode.MEDisabled_FW_UPDATING:
                             eResult = eResult;
@@ -494,21 +494,21 @@ namespace MelsaVex.Compliance
                             eResult = eResult;
                             break;
                         case AmtErrorCode.MEDisabled_BAD_CONFIGURATION:
-                            eResult = ComplianceRuleLevel.Error;
+                            eResult = ComplianceRuleLevel.Red;
                             break;
                         case AmtErrorCode.MEDisabled_LMS_NOT_ENABLED:
-                            eResult = ComplianceRuleLevel.Error;
+                            eResult = ComplianceRuleLevel.Red;
                             break;
                     }
                 }
                 // The event log and monitor checks also need the software usage. Any Error reached
                 // so far ends the check.
-                if (!bITDIsUsageReady || eResult == ComplianceRuleLevel.Error)
+                if (!bITDIsUsageReady || eResult == ComplianceRuleLevel.Red)
                     return eResult;
 
                 //Check antivirus,antispyware and firewall log from AMT eventlogs
                 Hashtable amtQuery = new Hashtable();
-                InventoryQueryResult amtResultCode = query.QueryInventoryType(machineId, InventoryTypeConstant.AMTEventLog, out amtQuery);
+                InventoryQueryResult amtResultCode = query.QueryInventoryType(machineId, InventoryTypeConstant.AMTEventLog, ref amtQuery);
                 // The event log check runs only on full success with a watchdog entry. A missing
                 // record is skipped here, though it is accepted for the monitor field below.
                 if (amtResultCode == InventoryQueryResult.Success && amtQuery[DataFieldConstant.AMT_WatchDog_Log] != null)
@@ -536,10 +536,10 @@ namespace MelsaVex.Compliance
                                 // Warning message only sets Warn.
                                 if (iMsg.eventSeverityForUsage == enumEventSeverity.Critical)
                                 {
-                                    return ComplianceRuleLevel.Error;
+                                    return ComplianceRuleLevel.Red;
                                 }
                                 else if (iMsg.eventSeverityForUsage == enumEventSeverity.Warning)
-                                    eResult = ComplianceRuleLevel.Warn;
+                                    eResult = ComplianceRuleLevel.Yellow;
                             }
                         }
                     }
@@ -551,7 +551,7 @@ namespace MelsaVex.Compliance
                 // 3. specific software is installed and enabled
 
                 string strAmtQuery = string.Empty;
-                InventoryQueryResult resultCodeEx = query.QueryDataField(machineId, InventoryTypeConstant.VPRO, DataFieldConstant.SecurityAppMonitor, out strAmtQuery);
+                InventoryQueryResult resultCodeEx = query.QueryDataField(machineId, InventoryTypeConstant.VPRO, DataFieldConstant.SecurityAppMonitor, ref strAmtQuery);
 
                 if (resultCodeEx == InventoryQueryResult.Success || resultCodeEx == InventoryQueryResult.NotAvailbleRecord)
                 {
@@ -569,7 +569,7 @@ namespace MelsaVex.Compliance
                                 // message check below.
                                 if (!obj.appMonitorConfig.bIsConfigured)
                                 {
-                                    return ComplianceRuleLevel.Warn;
+                                    return ComplianceRuleLevel.Yellow;
                                 }
 
                                 if (obj.appMonitorConfig.bIsEnabled)
@@ -578,7 +578,7 @@ namespace MelsaVex.Compliance
                                     // the per-application checks run.
                                     if (obj.appMonitorConfig.validId == 12)
                                     {
-                                        return ComplianceRuleLevel.Error;
+                                        return ComplianceRuleLevel.Red;
                                     }
 
                                     ComplianceRuleLevel eDetectRule;
@@ -589,7 +589,7 @@ namespace MelsaVex.Compliance
                                     {
                                         if (!obj.appMonitorConfig.AntiSpyware.bIsAvailable)
                                         {
-                                            return ComplianceRuleLevel.Error;
+                                            return ComplianceRuleLevel.Red;
                                         }
 
                                         eDetectRule = CheckSpecialSoftwareRule(obj.appMonitorConfig.AntiSpyware.strFriendlyName, ApplicationType.AntiSpyware);
@@ -604,7 +604,7 @@ namespace MelsaVex.Compliance
                                     {
                                         if (!obj.appMonitorConfig.Firewall.bIsAvailable)
                                         {
-                                            return ComplianceRuleLevel.Error;
+                                            return ComplianceRuleLevel.Red;
                                         }
 
                                         eDetectRule = CheckSpecialSoftwareRule(obj.appMonitorConfig.Firewall.strFriendlyName, ApplicationType.Firewall);
@@ -615,7 +615,7 @@ namespace MelsaVex.Compliance
                                     {
                                         if (!obj.appMonitorConfig.AntiVirus.bIsAvailable)
                                         {
-                                            return ComplianceRuleLevel.Error;
+                                            return ComplianceRuleLevel.Red;
                                         }
                                         eDetectRule = CheckSpecialSoftwareRule(obj.appMonitorConfig.AntiVirus.strFriendlyName, ApplicationType.AntiVirus);
                                         if (eDetectRule > eResult)
@@ -625,7 +625,7 @@ namespace MelsaVex.Compliance
 
                                 // An Error from the monitored software lookups ends the check
                                 // here, before the monitor messages are filtered.
-                                if (eResult == ComplianceRuleLevel.Error)
+                                if (eResult == ComplianceRuleLevel.Red)
                                     return eResult;
 
                                 // Check AMT security app monitor message

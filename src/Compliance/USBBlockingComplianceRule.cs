@@ -1,7 +1,6 @@
 using System;
 using MelsaVex.Helper.DataObject;
 using MelsaVex.Helper.Logger;
-using MelsaVex.Helper.Security;
 using MelsaVex.Helper.Setting;
 using MelsaVex.Helper.Constant;
 using MelsaVex.Provider.QueryProvider;
@@ -43,7 +42,7 @@ namespace MelsaVex.Compliance
 
         public ComplianceRuleLevel Check(string machineId)
         {
-            ComplianceRuleLevel level = ComplianceRuleLevel.UNKNOWN;
+            ComplianceRuleLevel level = ComplianceRuleLevel.Gray;
 
             InventoryQueryEngine inventoryQueryEngine = InventoryQueryEngine.GetInventoryQueryEngine();
 
@@ -63,12 +62,12 @@ namespace MelsaVex.Compliance
             // returned.
             if (ComplianceHelper.IsITDirectorServiceStopped(machineId))
             {
-                level = ComplianceRuleLevel.OFF;
+                level = ComplianceRuleLevel.Gray;
                 return level;
             }
 
             // Only fresh or cached data is rated; any other query result leaves UNKNOWN.
-            if (result == InventoryQueryResult.SUCCESS || result == InventoryQueryResult.CACHE)
+            if (result == InventoryQueryResult.Success || result == InventoryQueryResult.CACHE)
             {
                 if (dataContent != "")
                 {
@@ -78,12 +77,12 @@ namespace MelsaVex.Compliance
                         // Other versions stay UNKNOWN.
                         if (obj.GetVersion() == "1.0" || obj.GetVersion() == "1.5")
                         {
-                            level = ComplianceRuleLevel.NORMAL;
+                            level = ComplianceRuleLevel.Green;
 
                             // Unconfigured blocking is a warning before any alert is looked at.
                             if (obj.bConfigured == false)
                             {
-                                level = ComplianceRuleLevel.WARNING;
+                                level = ComplianceRuleLevel.Yellow;
                             }
                             else if (obj.warningMessageList != null && obj.warningMessageList != "")
                             {
@@ -134,7 +133,7 @@ namespace MelsaVex.Compliance
                                                     // INFOONLY ones.
                                                     if (alertNode != null && alertNode.Value != "INFOONLY")
                                                     {
-                                                        level = ComplianceRuleLevel.WARNING;
+                                                        level = ComplianceRuleLevel.Yellow;
                                                         break;
                                                     }
                                                 }
@@ -147,8 +146,8 @@ namespace MelsaVex.Compliance
                                 {
                                     // Malformed alert XML drops the result back to UNKNOWN, even
                                     // if it was NORMAL.
-                                    level = ComplianceRuleLevel.UNKNOWN;
-                                    logger.Log(ISBNHULogLevel.ERROR, "UsbBlockingComplianceRule.Check", "warningMessageList Parse Error: {0}", e.Message);
+                                    level = ComplianceRuleLevel.Gray;
+                                    logger.Log(ISBNHULogLevel.Error, "UsbBlockingComplianceRule.Check", "warningMessageList Parse Error: {0}", e.Message);
                                 }
                             }
                         }

@@ -1,6 +1,5 @@
 using System ;
 using MelsaVex.Helper.DataObject ;
-using MelsaVex.Helper.Exceptions ;
 using MelsaVex.Helper.Logger ;
 using MelsaVex.Helper.Utility ;
 using MelsaVex.Provider.ConfigProvider ;
@@ -60,7 +59,7 @@ namespace MelsaVex.Configuration {
                     data = helper.GetConfiguration(url, crd.userName, crd.userPassword, ISBNHUProviderType.AMTProvider, context);
                 }
             } catch (Exception e) {
-                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.LOGLEVEL_ERROR, "SATConfiguration.GetAmtGeneralInfo", "Query {0} failed: {1}", url, e.Message);
+                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Error, "SATConfiguration.GetAmtGeneralInfo", "Query {0} failed: {1}", url, e.Message);
             }
             return data;
         }
@@ -111,7 +110,7 @@ namespace MelsaVex.Configuration {
                     data = helper.GetConfiguration(url, crd.userName, crd.userPassword, ISBNHUProviderType.AVStatusProvider, context);
                 }
             } catch (Exception e) {
-                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.LOGLEVEL_ERROR, "SATConfiguration.GetSecurityAppMonitorConfiguration", "Query {0} failed: {1}", url, e.Message);
+                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Error, "SATConfiguration.GetSecurityAppMonitorConfiguration", "Query {0} failed: {1}", url, e.Message);
             }
             return data;
         }
@@ -145,7 +144,7 @@ namespace MelsaVex.Configuration {
                     iResult = helper.SetConfiguration(url, crd.userName, crd.userPassword, ISBNHUProviderType.AVStatusProvider, context, cfgObj);
                 }
             } catch (Exception e) {
-                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.LOGLEVEL_ERROR, "SATConfiguration.SetSecurityAppMonitorConfiguration", "Set {0} failed: {1}", url, e.Message);
+                ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Error, "SATConfiguration.SetSecurityAppMonitorConfiguration", "Set {0} failed: {1}", url, e.Message);
             }
             return iResult;
         }

@@ -69,7 +69,7 @@ namespace MelsaVex.DataCache
                 {
                     code = AmtErrorCode.NoError;
                 }
-                else if (amtCapacity == AMTCapability.Other || amtCapacity == AMTCapability.SupportInFuture)
+                else if (amtCapacity == AMTCapability.NotSupport || amtCapacity == AMTCapability.SupportInFuture)
                 {
                     code = AmtErrorCode.AmtNotSupported;
                 }

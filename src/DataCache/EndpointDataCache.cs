@@ -4,18 +4,10 @@ using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
-using MelsaVex.Helper;
 using MelsaVex.Helper.Constant;
-using MelsaVex.Helper.Init;
-using MelsaVex.Helper.Configure;
 using MelsaVex.Helper.Utility;
 using MelsaVex.Helper.Logger;
-using MelsaVex.Provider.IntelUSBProvider;
 using MelsaVex.Provider.QueryProvider;
-using MelsaVex.Provider.PowerProvider;
-using MelsaVex.ISBNHUClient.Base;
-using MelsaVex.Provider.QueryProvider.HardwareAssetProvider;
-using MelsaVex.Provider.AMTQueryProvider.AMTEventLogProvider;
 
 namespace MelsaVex.DataCache
 {
@@ -626,7 +618,7 @@ namespace MelsaVex.DataCache
                                         if (code == AmtErrorCode.PeriperhialFW)
                                         {
                                             PlatformSKU.SetAmtEnabled(ref endpoint.baseInfo.platformSKU);
-                                            PlatformSKU.SetAmtErrorCode(ref endpoint.baseInfo.platformSKU, AmtErrorCode.Success);
+                                            PlatformSKU.SetAmtErrorCode(ref endpoint.baseInfo.platformSKU, AmtErrorCode.NoError);
                                         }
                                     }
                                 }

@@ -84,7 +84,7 @@ namespace MelsaVex.Discovery
 						int nSku = 0;
 						// Presence is checked on every event, even for a target seen before.
 						int nHvPresent = MelsaVexClient.Client.PresenceHelper.GetHelper().CheckPresenceEx(
-							sTarget, out bRegistered, out sHealthInfoURL, out nSku);
+							sTarget, ref bRegistered, ref sHealthInfoURL, ref nSku);
 
 						MachineBaseInfo info = new MachineBaseInfo();
 						bool bQuery = false;

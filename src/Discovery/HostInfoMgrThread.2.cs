@@ -13,7 +13,6 @@ namespace MelsaVex.Discovery
     using MelsaVex.Helper.Setting;
     using MelsaVex.Helper.Utility;
     using System.Xml;
-    using Intel.ProAssist.Viiv;
     using System.Security.Principal;
 
     /// <summary>
@@ -482,7 +481,7 @@ namespace MelsaVex.Discovery
             m_lSuccess.Clear();
             ArrayList lMore = new ArrayList();
             EndpointDataCache cache = EndpointDataCache.GetDataCache();
-            List<EndpointDataInfo> lstEndpoints = cache.GetAllClients(false);
+            ArrayList lstEndpoints = cache.GetAllClients(false);
             foreach (EndpointDataInfo oClientInfo in lstEndpoints)
             {
                 if (oClientInfo.baseInfo.isOnline)

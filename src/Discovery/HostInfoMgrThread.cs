@@ -3,32 +3,18 @@ using System.Diagnostics;
 
 using System.Threading;
 
-using Intel.Manageability;
-using Intel.Stack.ManagementEngine.USB;
-using Intel.Stack.ManagementEngine;
-using Intel.Manageability.Exceptions;
-using Intel.Stack.DeviceManagement.Provisioning;
-using Intel.Stack.DeviceManagement.StorageManagement;
-using Intel.Stack.PowerManagement;
 
 using System.ServiceModel;
 using System.ServiceModel.Description;
 
-using Intel.Vpro.AMT.HardwareManagement;
-using MelsaVex.Provider.QueryProvider.Amt;
 using MelsaVex.Provider.QueryProvider;
 using MelsaVex.Provider.Event;
 
-using ISBNHU.Shared;
-using MelsaVex.Provider.QueryProvider.SysCommand;
 
 using System.Management;
 using System.Net.NetworkInformation;
 using MelsaVex.Provider.QueryProvider.SysRegistry;
-using MelsaVex.Provider.QueryProvider.IntelUSB;
-using MelsaVex.Provider.QueryProvider.PowerUsage;
 using MelsaVex.Helper.Logger;
-using MelsaVex.Helper.AMTSpec;
 
 namespace MelsaVex.Discovery
 {

@@ -6,7 +6,6 @@ using System.Management;
 
 using MelsaVex.DataCache;
 using MelsaVex.Helper.Logger;
-using MelsaVex.Helper;
 using MelsaVex.Helper.Constant;
 using MelsaVex.Provider.QueryProvider;
 using MelsaVex.Client.Inventory;
@@ -100,7 +99,7 @@ namespace MelsaVex.Discovery
                     string sVersion = string.Empty;
                     int nSku = PlatformSKU.UNKNOWN;
 					// Presence is checked on every pass; 0 means the service is present.
-					int nHvPresent = MelsaVexClient.Client.PresenceHelper.GetHelper().CheckLocalPresence(out bEntAMT, out sVersion, out nSku);
+					int nHvPresent = MelsaVexClient.Client.PresenceHelper.GetHelper().CheckLocalPresence(ref bEntAMT, ref sVersion, ref nSku);
 
 					// check local 
 					InventoryQueryContext context = new InventoryQueryContext();
@@ -188,7 +187,7 @@ namespace MelsaVex.Discovery
 						amtContext.AddProperty(QueryContextContant.ChassisType, info.machineType.ToString());
 					}
 
-				    bool bAMTQuery = DetectRawIPThread.AMTQuery(amtContext, out sAMTUUID, ref m_AmtComputer);
+				    bool bAMTQuery = DetectRawIPThread.AMTQuery(amtContext, ref sAMTUUID, ref m_AmtComputer);
                     if (bAMTQuery)
                     {
                        GetFakeAMTHWAsset(context, info);
@@ -198,9 +197,9 @@ namespace MelsaVex.Discovery
 					{
 						// fake out AMT information for cases when AMT is not Provisioned.
 						EndpointDataCache cache = EndpointDataCache.GetDataCache();
-						// Capability is Enabled when the SKU says AMT is enabled, Disabled when
-						// AMT is supported but not enabled, and None otherwise.
-						info.amtCapacity = (AMTCapability)(PlatformSKU.IsAmtEnabled(nSku)?((int)AMTCapability.Enabled):(DetectRawIPThread.IsAmtSupport(context, ref info.amtSku)?((int)AMTCapability.Disabled):((int)AMTCapability.None)));
+						// Capability is Configured when the SKU says AMT is enabled, NotConfigured when
+						// AMT is supported but not enabled, and NotSupport otherwise.
+						info.amtCapacity = (AMTCapability)(PlatformSKU.IsAmtEnabled(nSku)?((int)AMTCapability.Configured):(DetectRawIPThread.IsAmtSupport(context, ref info.amtSku)?((int)AMTCapability.NotConfigured):((int)AMTCapability.NotSupport)));
 						info.amtPowerState = AMTPowerstate.PowerOn;
 						cache.SetEndpointDataInfo(ref info, (QuerySourceType.vPro | QuerySourceType.AMT));
 						// Cached AMT data is cleared because none was read on this pass.
@@ -334,7 +333,7 @@ namespace MelsaVex.Discovery
 
                 //Inventory
                 Hashtable result = new Hashtable();
-               MelsaVex.Provider.QueryProvider.InventoryQueryResult queryResult = inventory.QueryInventoryType(context, MelsaVex.Helper.Constant.InventoryTypeConstant.FakeAMTHardwareAsset, out result);
+               MelsaVex.Provider.QueryProvider.InventoryQueryResult queryResult = inventory.QueryInventoryType(context, MelsaVex.Helper.Constant.InventoryTypeConstant.FakeAMTHardwareAsset, ref result);
        
 					// A query that is still in progress or not needed saves nothing, so earlier
 					// cached data stays in place.

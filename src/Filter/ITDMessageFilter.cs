@@ -2,7 +2,6 @@ using System;
 using MelsaVex.Helper.Event;
 using MelsaVex.Helper.MessageHistory;
 using MelsaVex.Helper.Constant;
-using MelsaVex.Helper.Compliance;
 
 namespace MelsaVex.Filter
 {

@@ -4,7 +4,6 @@ using MelsaVex.Helper.MessageHistory;
 using System.Collections.Generic;
 using MelsaVex.DataCache;
 using MelsaVex.Helper.Logger;
-using Intel.ProAssist.ProDSMInteropLib;
 using MelsaVex.Helper.Setting;
 
 namespace MelsaVex.Filter
