@@ -398,6 +398,7 @@ namespace MelsaVex
         {
             if (m_tUpdateClient == null)
             {
+                m_bStop = false;
                 m_tUpdateClient = new Thread(UpdateClient);
                 m_tUpdateClient.Start();
             }

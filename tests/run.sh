@@ -8,6 +8,7 @@ dotnet build -nologo -v q tests/MelsaVex.Tests/MelsaVex.Tests.csproj
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 export MONO_IOMAP=all LD_LIBRARY_PATH="$PWD/stubs/NetDiscovery" NETDISCOVERY_SCAN_RANGE=127.0.0.1-127.0.0.9
 export MONO_REGISTRY_PATH="$(mktemp -d)"
+export PATH="$PWD/stubs/netsh:$PATH" NETSH_STATE_FILE="$MONO_REGISTRY_PATH/netsh-firewall-state"
 log="$(mktemp)"
 status=0
 mono "$packages/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe" \

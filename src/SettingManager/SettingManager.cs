@@ -36,7 +36,8 @@ namespace MelsaVex.SettingManager
             }
             // File.CreateText sits outside the try, so a bad path throws to the caller. It also
             // truncates an existing file before any setting is read. Because the XML is written
-            // only after the loop, an exception in any category leaves the file empty.
+            // only after the loop, an exception in any category leaves the file empty and fails
+            // the export.
             StreamWriter sw = File.CreateText(filename);
             try
             {
@@ -190,6 +191,7 @@ namespace MelsaVex.SettingManager
                 ISBNHULogger log = ISBNHULogger.GetLogger();
                 log.Log(ISBNHULogLevel.Error, "Settings", "Export : {0}", e.Message);
                 sw.Close();
+                ret = false;
             }
             return ret;
         }
@@ -213,12 +215,11 @@ namespace MelsaVex.SettingManager
         /// <returns> Result : success or not</returns>
         public static bool ImportSettings(ref Hashtable settingtypes, string backup, string username, string password)
         {
-            // ret is set only by the backup export and by the security app monitor branch. When
-            // backup is empty, the method returns false unless an exception returns false first.
-            bool ret = false;
+            // ret is cleared only by a failed backup export and by the security app monitor branch.
+            bool ret = true;
             if (null == settingtypes)
             {
-                return ret;
+                return false;
             }
 
             ComplianceRuleEngine cre = ComplianceRuleEngine.GetEngine();
@@ -885,8 +886,8 @@ namespace MelsaVex.SettingManager
         }
 
         /// <summary>
-        /// Returns true once netsh has started. The process is not waited for and its output is not
-        /// read, so true does not confirm the mode was applied.
+        /// Returns true once netsh has run. Its output is not read, so true does not confirm the
+        /// mode was applied.
         /// </summary>
         private static bool SetFirewallSettings(bool enable)
         {
@@ -906,6 +907,7 @@ namespace MelsaVex.SettingManager
                     si.Arguments = "firewall set opmode DISABLE";
                 }
                 Process p = Process.Start(si);                
+                p.WaitForExit();
                 p.Dispose();
             }
             catch (System.ComponentModel.Win32Exception winEx)
