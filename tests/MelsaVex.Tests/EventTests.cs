@@ -100,24 +100,20 @@ namespace MelsaVex.Tests
                 engine.RegisterServiceStateChangeEvent(OnService);
                 Assert.Empty(NextPass(3));
 
-                engine.RegisterClientUpdateEvent(OnClient);
-                engine.RegisterComplianceRuleLevelChangeEvent(OnLevel);
                 engine.RegisterAmtFeatureSetChangeEvent(OnFeatureSet);
-                List<string> first = NextPass(10);
-                Assert.Contains("level Green", first);
-                Assert.Contains("client " + watched, first);
-                Assert.Contains("service The agent service on host-127.0.0.2 has stopped.", first);
-                Assert.Contains("features 3", first);
+                Assert.Equal(new[] { "service The agent service on host-127.0.0.2 has stopped.", "features 3" }, NextPass(10).ToArray());
 
                 engine.DisposeInventoryQueryEngine();
+                engine.RegisterClientUpdateEvent(OnClient);
+                engine.RegisterComplianceRuleLevelChangeEvent(OnLevel);
                 SaveField(watched, InventoryTypeConstant.HDUsage, DataFieldConstant.PercentFreeSpace, "5");
                 Assert.Empty(NextPass(3));
 
                 InventoryQueryEngine.GetInventoryQueryEngine();
                 Assert.Equal(new[] { "level Red", "client " + watched }, NextPass(10).ToArray());
 
-                AddEndpoint("127.0.0.3");
-                Assert.Equal(new[] { "client " }, NextPass(30).ToArray());
+                SaveField(watched, InventoryTypeConstant.HDUsage, DataFieldConstant.PercentFreeSpace, "50");
+                Assert.Equal(new[] { "level Green", "client " + watched }, NextPass(30).ToArray());
             }
             finally
             {
