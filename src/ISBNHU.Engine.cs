@@ -187,7 +187,7 @@ namespace MelsaVex {
         }
 
         /// <summary>
-        /// Returns UncheckedLevel for an unregistered type, for a machine missing from the cache,
+        /// Returns Gray for an unregistered type, for a machine missing from the cache,
         /// or when the check throws.
         /// </summary>
         public ComplianceRuleLevel GetRuleLevel(string machineId, ComplianceRuleType type) {
@@ -211,9 +211,9 @@ namespace MelsaVex {
         }
 
         /// <summary>
-        /// Each machine goes into at most one list. OkLevel and UncheckedLevel machines go into
+        /// Each machine goes into at most one list. Green and Gray machines go into
         /// none, and neither do machines whose check threw. With no clients, the result level is
-        /// OkLevel and all lists are empty.
+        /// Green and all lists are empty.
         /// </summary>
         public ComplanceRuleCheckResult CheckRule(ComplianceRuleType type) {
             ComplanceRuleCheckResult checkResult = new ComplanceRuleCheckResult();
@@ -229,14 +229,14 @@ namespace MelsaVex {
                         if (machineId != "") {
                             try {
                                 ComplianceRuleLevel levelForEachMachine = rule.Check(machineId);
-                                // ViolationLevel always wins the overall level. A later warning
+                                // Red always wins the overall level. A later warning
                                 // cannot lower it.
                                 if (levelForEachMachine == ComplianceRuleLevel.Red) {
                                     checkResult.level = levelForEachMachine;
                                     checkResult.violationList.Add(info.baseInfo);
                                     continue;
                                 } else if (levelForEachMachine == ComplianceRuleLevel.Yellow) {
-                                    // A warning only raises the level from OkLevel. It never
+                                    // A warning only raises the level from Green. It never
                                     // overwrites a violation found earlier.
                                     if (checkResult.level != ComplianceRuleLevel.Red) {
                                         checkResult.level = levelForEachMachine;
@@ -259,7 +259,7 @@ namespace MelsaVex {
 
         /// <summary>
         /// Stops at the first violation, so later machines are not checked. Warnings keep scanning
-        /// in case a violation follows. The result is OkLevel when there are no clients.
+        /// in case a violation follows. The result is Green when there are no clients.
         /// </summary>
         public ComplianceRuleLevel GetRuleLevel(ComplianceRuleType type) {
             ComplianceRuleLevel level = ComplianceRuleLevel.Gray;

@@ -976,8 +976,8 @@ namespace MelsaVex
 
         /// <summary>
         /// Returns the highest level over rule types 1 to 5 for every machine, where a larger
-        /// numeric value means worse. With no machines it returns UNKNOWN. The scan stops at the
-        /// first machine that brings the result to CRITICAL, since nothing can rank higher.
+        /// numeric value means worse. With no machines it returns Gray. The scan stops at the
+        /// first machine that brings the result to Red, since nothing can rank higher.
         /// </summary>
         public static ComplianceRuleLevel EvaluateComplianceRuleLevel()
         {
@@ -993,7 +993,7 @@ namespace MelsaVex
                     worstRule = ((Int32)level) > ((Int32)worstRule) ? level : worstRule;
                 }
 
-                // Checked after each machine, so later machines are skipped once CRITICAL is
+                // Checked after each machine, so later machines are skipped once Red is
                 // reached.
                 if (worstRule == ComplianceRuleLevel.Red)
                 {

@@ -85,7 +85,7 @@ namespace MelsaVex.Compliance
 
             InventoryQueryEngine inventoryQueryEngine = InventoryQueryEngine.GetInventoryQueryEngine();
 
-            // Machines without backup support stay UNKNOWN, before the service check.
+            // Machines without backup support stay Gray, before the service check.
             if (inventoryQueryEngine.IsUsageAvailable(machineId, Helper.Constant.ITDUsage.ITDBackup) != Helper.Constant.PSkuErrorCode.SkuSupported)
             {
                 return level;
@@ -111,7 +111,7 @@ namespace MelsaVex.Compliance
                 BackupComplianceObject obj = ComplianceBaseObject.Deserialize(typeof(BackupComplianceObject), dataContent) as BackupComplianceObject;
                 if (obj != null)
                 {
-                    // A valid version 1.0 or 1.5 backup record leaves UNKNOWN and skips the
+                    // A valid version 1.0 or 1.5 backup record leaves Gray and skips the
                     // Windows backup check.
                     if (obj.GetVersion() == "1.0" || obj.GetVersion() == "1.5")
                     {
@@ -124,7 +124,7 @@ namespace MelsaVex.Compliance
 
             if (!bHasITDBackupConfig)
             {
-                // With the check off, a machine without that record is rated NORMAL.
+                // With the check off, a machine without that record is rated Green.
                 if (bBackupCheckEnabled)
                 {
                     dataContent = "";
@@ -133,7 +133,7 @@ namespace MelsaVex.Compliance
                         DataFieldConstant.MSBackup,
                         ref dataContent);
 
-                    // Empty Windows backup data leaves UNKNOWN; the second query's result code is
+                    // Empty Windows backup data leaves Gray; the second query's result code is
                     // not looked at.
                     if (dataContent != "")
                     {
@@ -162,7 +162,7 @@ namespace MelsaVex.Compliance
                                         bSeamlessBackupEventFound = true;
                                         // Success must be newer than seven days before the
                                         // collected current date; with curDate at the 10th 12:00,
-                                        // a success at the 3rd 12:00 or earlier rates ERROR.
+                                        // a success at the 3rd 12:00 or earlier rates Red.
                                         DateTime compareTime = backupInfo.curDate.Subtract(new System.TimeSpan(7, 0, 0, 0));
                                         bHasSuccceed = (msg.datetime > compareTime);
                                     }
@@ -178,7 +178,7 @@ namespace MelsaVex.Compliance
                             }
                             else if (bSeamlessBackupEventFound)
                             {
-                                // An old success and no success at all both rate ERROR.
+                                // An old success and no success at all both rate Red.
                                 level = ComplianceRuleLevel.Red;
                             }
                             else

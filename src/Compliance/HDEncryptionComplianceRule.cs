@@ -20,7 +20,7 @@ namespace MelsaVex.Compliance
 
         public ComplianceRuleLevel Check(string machineId)
         {
-            // Always UNKNOWN: this rule never rates a machine.
+            // Always Gray: this rule never rates a machine.
             ComplianceRuleLevel level = ComplianceRuleLevel.Gray;
             return level;
         }

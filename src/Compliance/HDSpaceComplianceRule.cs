@@ -33,7 +33,7 @@ namespace MelsaVex.Compliance {
         }
 
         /// <summary>
-        /// An unsupported usage returns UncheckedLevel, not UnsupportLevel, so such machines land
+        /// An unsupported usage returns Gray, not NotSupport, so such machines land
         /// in none of the engine's lists.
         /// </summary>
         public ComplianceRuleLevel Check(string machineId) {
@@ -55,11 +55,11 @@ namespace MelsaVex.Compliance {
             if (iResult == InventoryQueryResult.Success || iResult == InventoryQueryResult.ContentError) {
                 if (percentFreeSpace != "") {
                     try {
-                        // A non-integer value is logged and leaves UncheckedLevel. An
+                        // A non-integer value is logged and leaves Gray. An
                         // OverflowException is not caught here; it reaches the engine's catch.
                         double ret = int.Parse(percentFreeSpace);
                         // Strictly below the threshold fails: with a threshold of 20, a value of
-                        // 20 is OkLevel and 19 is ViolationLevel.
+                        // 20 is Green and 19 is Red.
                         if (ret < hdPercentFreeSpace) {
                             level = ComplianceRuleLevel.Red;
                         } else {

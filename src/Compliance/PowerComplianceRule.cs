@@ -34,7 +34,7 @@ namespace MelsaVex.Compliance
 
             InventoryQueryEngine inventoryQueryEngine = InventoryQueryEngine.GetInventoryQueryEngine();
 
-            // Machines without power usage support stay UNKNOWN, before the service check.
+            // Machines without power usage support stay Gray, before the service check.
             if (inventoryQueryEngine.IsUsageAvailable(machineId, Helper.Constant.ITDUsage.PowerUsage) != Helper.Constant.PSkuErrorCode.SkuSupported)
             {
                 return level;
@@ -56,7 +56,7 @@ namespace MelsaVex.Compliance
             if (result == InventoryQueryResult.Success || result == InventoryQueryResult.CACHE)
             {
                 // Unlike the USB rule, missing or unreadable data is a warning rather than
-                // UNKNOWN.
+                // Gray.
                 if (dataContent == "")
                 {
                     return ComplianceRuleLevel.Yellow;

@@ -46,7 +46,7 @@ namespace MelsaVex.Compliance
 
             InventoryQueryEngine inventoryQueryEngine = InventoryQueryEngine.GetInventoryQueryEngine();
 
-            // Machines without USB support stay UNKNOWN, even when the service is stopped.
+            // Machines without USB support stay Gray, even when the service is stopped.
             if (inventoryQueryEngine.IsUsageAvailable(machineId, Helper.Constant.ITDUsage.USB) != Helper.Constant.PSkuErrorCode.SkuSupported)
             {
                 return level;
@@ -66,7 +66,7 @@ namespace MelsaVex.Compliance
                 return level;
             }
 
-            // Only fresh or cached data is rated; any other query result leaves UNKNOWN.
+            // Only fresh or cached data is rated; any other query result leaves Gray.
             if (result == InventoryQueryResult.Success || result == InventoryQueryResult.CACHE)
             {
                 if (dataContent != "")
@@ -74,7 +74,7 @@ namespace MelsaVex.Compliance
                     UsbBlockingComplianceObject obj = ComplianceBaseObject.Deserialize(typeof(UsbBlockingComplianceObject), dataContent) as UsbBlockingComplianceObject;
                     if (obj != null)
                     {
-                        // Other versions stay UNKNOWN.
+                        // Other versions stay Gray.
                         if (obj.GetVersion() == "1.0" || obj.GetVersion() == "1.5")
                         {
                             level = ComplianceRuleLevel.Green;
@@ -124,7 +124,7 @@ namespace MelsaVex.Compliance
 
                                                 // Only alerts neither acknowledged nor out of date
                                                 // count; one non-INFOONLY alert of that kind is
-                                                // enough for WARNING.
+                                                // enough for Yellow.
                                                 if (!inventoryQueryEngine.IsMessageAcknowledged(machineId, MessageType.USB, uid) &&
                                                     !inventoryQueryEngine.IsMessageOutofDate(time))
                                                 {
@@ -144,8 +144,8 @@ namespace MelsaVex.Compliance
                                 }
                                 catch (XmlException e)
                                 {
-                                    // Malformed alert XML drops the result back to UNKNOWN, even
-                                    // if it was NORMAL.
+                                    // Malformed alert XML drops the result back to Gray, even
+                                    // if it was Green.
                                     level = ComplianceRuleLevel.Gray;
                                     logger.Log(ISBNHULogLevel.Error, "UsbBlockingComplianceRule.Check", "warningMessageList Parse Error: {0}", e.Message);
                                 }
