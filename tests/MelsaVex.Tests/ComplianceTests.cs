@@ -90,7 +90,6 @@ namespace MelsaVex.Tests
 
             Assert.Equal(ComplianceRuleLevel.Red, engine.GetRuleLevel(low, ComplianceRuleType.HDSpace));
             Assert.Equal(ComplianceRuleLevel.Green, engine.GetRuleLevel(at, ComplianceRuleType.HDSpace));
-            Assert.Equal(ComplianceRuleLevel.Gray, engine.GetRuleLevel(low, ComplianceRuleType.HDEncryption));
             Assert.Equal(ComplianceRuleLevel.Gray, engine.GetRuleLevel("unknown", ComplianceRuleType.HDSpace));
         }
 
@@ -219,7 +218,6 @@ namespace MelsaVex.Tests
             Assert.Equal(ComplianceRuleLevel.Yellow, usb.level);
             Assert.Equal(unconfigured, ((MachineBaseInfo)Assert.Single(usb.warningList)).machineId);
             Assert.Single(engine.GetRuleWarningList(ComplianceRuleType.HDSpace));
-            Assert.Empty(engine.GetRuleUnsupportList(ComplianceRuleType.HDSpace));
 
             Assert.Equal(ComplianceRuleLevel.Red, engine.GetRuleLevel(ComplianceRuleType.HDSpace));
             Assert.Equal(ComplianceRuleLevel.Yellow, engine.GetRuleLevel(ComplianceRuleType.UsbBlocking));

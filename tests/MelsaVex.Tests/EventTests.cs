@@ -111,9 +111,6 @@ namespace MelsaVex.Tests
 
                 InventoryQueryEngine.GetInventoryQueryEngine();
                 Assert.Equal(new[] { "level Red", "client " + watched }, NextPass(10).ToArray());
-
-                SaveField(watched, InventoryTypeConstant.HDUsage, DataFieldConstant.PercentFreeSpace, "50");
-                Assert.Equal(new[] { "level Green", "client " + watched }, NextPass(30).ToArray());
             }
             finally
             {

@@ -18,20 +18,10 @@ namespace MelsaVex.Helper.Event
         public string url;
 
         /// <summary>
-        /// Builds the text the user interface shows. For the user interface type the text follows
-        /// the event id; the service stopped and security center types have their own text.
+        /// Builds the text the user interface shows: the text follows the event id.
         /// </summary>
         public static string ToEventString(ISBNHUEventType eventType, ISBNHUEventInfo eventInfo)
         {
-            if (eventType == ISBNHUEventType.ServiceStopped)
-            {
-                return string.Format("The agent service on {0} has stopped.", eventInfo.url);
-            }
-            if (eventType == ISBNHUEventType.ScWmiOff)
-            {
-                return string.Format("The security center of {0} cannot be read through WMI.", eventInfo.url);
-            }
-
             if (eventInfo.eventInfoID == BalloonEventFormatID.ITDServiceStarted)
             {
                 return string.Format("The agent service on {0} has started.", eventInfo.url);

@@ -12,7 +12,7 @@ namespace MelsaVex.Helper.Setting
         /// <summary>
         /// HostInfoMgrThread has four slots for detection threads.
         /// </summary>
-        private const uint MaxDetectThreadNum = 4;
+        private const uint DefaultDetectThreadNum = 4;
 
         /// <summary>
         /// The additional address range to scan; empty when none is stored.
@@ -47,24 +47,14 @@ namespace MelsaVex.Helper.Setting
         }
 
         /// <summary>
-        /// Number of detection threads: the stored number kept within 1 to 4, or 4 when none is
-        /// stored.
+        /// Number of detection threads: the stored number, or 4 when none is stored.
         /// </summary>
         public uint DetectThreadNum
         {
             get
             {
                 object value = RegistrySettingMethod.GetValue(RegistrySettingCatalog.CommonSetting, KeyName, DiscoveryScopeSubkey.DetectThreadNum);
-                if (!(value is int))
-                {
-                    return MaxDetectThreadNum;
-                }
-                int num = (int)value;
-                if (num < 1)
-                {
-                    return 1;
-                }
-                return Math.Min((uint)num, MaxDetectThreadNum);
+                return value is int ? (uint)(int)value : DefaultDetectThreadNum;
             }
         }
     }
