@@ -307,6 +307,7 @@ namespace MelsaVex.Discovery
             string physicalType = string.Empty;
             int diskIndex = 0;
             string diskName = string.Empty;
+            string osVersion = string.Empty;
             try
             {
                 m_contxt.cimv2Connect.Connect();
@@ -318,16 +319,17 @@ namespace MelsaVex.Discovery
                     OSInfo = (string)queryObj["Caption"];
                     OSInfoMajorVer = (ushort)queryObj["ServicePackMajorVersion"];
                     OSInfoMinorVer = (ushort)queryObj["ServicePackMinorVersion"];
+                    osVersion = (string)queryObj["Version"];
                     diskName = (string)queryObj["Name"];
                     if (!string.IsNullOrEmpty(diskName))
                     {
                         // For a Name such as "...\Harddisk2\Partition1", the text between
                         // "Harddisk" (8 characters) and the last backslash parses to index 2;
-                        // anything else falls back to drive 0.
+                        // anything else, e.g. "...\HarddiskVolume2", falls back to drive 0.
                         int startPos = diskName.IndexOf("Harddisk") + 8;
                         int endPos = diskName.LastIndexOf('\\');
 
-                        if (!int.TryParse(diskName.Substring(startPos, endPos - startPos), out diskIndex))
+                        if (endPos < startPos || !int.TryParse(diskName.Substring(startPos, endPos - startPos), out diskIndex))
                             diskIndex = 0;
                     }
                 }
@@ -342,8 +344,8 @@ namespace MelsaVex.Discovery
                     if (queryObj["SerialNumber"] != null)
                     {
                         physicalType = queryObj["SerialNumber"].ToString();
-                        // Because in Win7, the obtained serial number is a byte string
-                        if (OSInfoMajorVer == 6 && OSInfoMinorVer == 0 && physicalType.Length == 40)
+                        // Because in Vista and Win7 (OS version 6.0 and 6.1), the obtained serial number is a byte string
+                        if ((osVersion.StartsWith("6.0.") || osVersion.StartsWith("6.1.")) && physicalType.Length == 40)
                         {
                             physicalType = MelsaVex.Helper.Utility.ISBNHUUtility.ByteStringToString(physicalType);
                         }

@@ -170,6 +170,8 @@ namespace MelsaVex.Tests
 
             EndpointDataInfo plain = Cached("127.0.0.4");
             Assert.Equal("PLAINPC", plain.baseInfo.hostName);
+            // Windows 7 names the volume, not the disk, and gives the disk serial as a byte string.
+            Assert.Equal("5D1E7A2C-93B4-4F08-A6C1-2B7E0D4C0004$PLAINDISK0004;", plain.baseInfo.machineId);
             Assert.Equal(EndpointPlatform.nonvPro, plain.baseInfo.platform);
             Assert.Equal(2, plain.inventories.Count);
             Assert.True(plain.inventories.ContainsKey(InventoryTypeConstant.HDUsage));
