@@ -129,9 +129,10 @@ namespace MelsaVex
         /// <param name="e">Event argument</param>
         internal static void OnClientUpdateEvent(ClientUpdateEventArgs e)
         {
-            if (InventoryQueryEngine.m_hClientEvent != null)
+            ClientUpdateEventHandler handler = InventoryQueryEngine.m_hClientEvent;
+            if (handler != null)
             {
-                m_hClientEvent(inventoryQuery, e);
+                handler(inventoryQuery, e);
             }
         }
 
@@ -141,9 +142,10 @@ namespace MelsaVex
         /// </summary>
         public void RefreshUI()
         {
-            if ((inventoryQuery != null) && (m_hClientEvent != null))
+            ClientUpdateEventHandler handler = m_hClientEvent;
+            if ((inventoryQuery != null) && (handler != null))
             {
-                m_hClientEvent(inventoryQuery, null);
+                handler(inventoryQuery, null);
             }
         }
 
@@ -170,9 +172,10 @@ namespace MelsaVex
 
         internal static void OnAmtFeatureSetChange(AmtFeatureChangeArgs e)
         {
-            if (InventoryQueryEngine.m_hAmtFSetEvent != null)
+            AmtFeatureSetChangeEventHandler handler = InventoryQueryEngine.m_hAmtFSetEvent;
+            if (handler != null)
             {
-                m_hAmtFSetEvent(inventoryQuery, e);
+                handler(inventoryQuery, e);
             }
         }
 
@@ -220,9 +223,10 @@ namespace MelsaVex
 
         internal static void OnComplianceRuleLevelChange(ComplianceRuleLevelChangeArgs e)
         {
-            if (InventoryQueryEngine.m_hComplianceChangeEvent != null)
+            ComplianceRuleLevelChangeHandler handler = InventoryQueryEngine.m_hComplianceChangeEvent;
+            if (handler != null)
             {
-                m_hComplianceChangeEvent(inventoryQuery, e);
+                handler(inventoryQuery, e);
             }
         }
         #endregion
@@ -286,7 +290,8 @@ namespace MelsaVex
 
                     // All of this work runs only when the cache reports a new change time.
                     // Watchdog filtering and the feature set check below run on every pass.
-                    if (m_dtLatestChangeofCache != dataCache.GetLatestChangeTime())
+                    DateTime dtLatestChangeofCache = dataCache.GetLatestChangeTime();
+                    if (m_dtLatestChangeofCache != dtLatestChangeofCache)
                     {
                         ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Debug, "QueryEngine ", "FoundUpdate");
                         levelArgs = new ComplianceRuleLevelChangeArgs();
@@ -313,19 +318,22 @@ namespace MelsaVex
 
                         // The client event fires on every cache change. MachineID stays null
                         // unless a machine is being watched and its own change time has moved.
-                        if (!String.IsNullOrEmpty(GetWatchingMachine()))
+                        String watchingMachineID = GetWatchingMachine();
+                        if (!String.IsNullOrEmpty(watchingMachineID))
                         {
                             // watchdog status updated 
-                            if ( m_dtLatestChangeofClient != dataCache.GetClientLatestChangeTime(m_strWatchingMachineID))
+                            DateTime dtLatestChangeofClient = dataCache.GetClientLatestChangeTime(watchingMachineID);
+                            if ( m_dtLatestChangeofClient != dtLatestChangeofClient)
                             {
-                                eArgs.MachineID = GetWatchingMachine();
-                                m_dtLatestChangeofClient = dataCache.GetClientLatestChangeTime(m_strWatchingMachineID);
+                                eArgs.MachineID = watchingMachineID;
+                                m_dtLatestChangeofClient = dtLatestChangeofClient;
                             }
                         }
                         OnClientUpdateEvent(eArgs);
 
-                        // update change timestamp
-                        m_dtLatestChangeofCache = dataCache.GetLatestChangeTime();
+                        // update change timestamp: the time read before this pass, so a change
+                        // made during the pass is handled on the next one
+                        m_dtLatestChangeofCache = dtLatestChangeofCache;
                     }
                     
                     // Runs every pass, not only on cache changes. Events already reported are
@@ -918,9 +926,10 @@ namespace MelsaVex
             eventInfo.url = e.HostName;
 
             String Message = ISBNHUEventInfo.ToEventString(ISBNHUEventType.EVENT_TYPE_ISBNHU_UI, eventInfo);
-            if (m_hServiceStateChangeEvent != null)
+            ServiceStateChangeHandler handler = m_hServiceStateChangeEvent;
+            if (handler != null)
             {    
-                m_hServiceStateChangeEvent(Message);
+                handler(Message);
             }
         }
 

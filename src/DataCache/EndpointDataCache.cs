@@ -172,7 +172,7 @@ namespace MelsaVex.DataCache
             if (headers == null)
             {
                 curMajorVer = MajorVersion;
-                curMinorVer = MajorVersion;
+                curMinorVer = MinorVersion;
             }
             else
             {
@@ -998,10 +998,10 @@ namespace MelsaVex.DataCache
                         break;
                     }
                 }
-            }
-            if (bFound)
-            {
-                Save();
+                if (bFound)
+                {
+                    Save();
+                }
             }
             return bFound;
         }

@@ -39,6 +39,7 @@ namespace MelsaVex.Discovery
 		{
 			while(HostInfoMgrThread.GetRunningState())
 			{
+				string sTarget = "";
 				try
 				{
 					// still not initialized
@@ -53,7 +54,7 @@ namespace MelsaVex.Discovery
 
 					// The target stays in the list while it is processed, so a repeat event for it
 					// during the query is dropped as a duplicate.
-					string sTarget = GetTargetWithBalloonEvent();
+					sTarget = GetTargetWithBalloonEvent();
 					if ("" == sTarget)
 					{
 						Thread.Sleep(500);
@@ -134,11 +135,12 @@ namespace MelsaVex.Discovery
 				}
 				catch(Exception e)
 				{
-					// An exception skips DeleteTargetFromEventList, so the same target is retried
-					// on the next pass without the 500 ms pause.
 					ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Error,
 						"BalloonEventQueryThread.DoWork",
 						"Some unhandled exception: {0}", e.Message);
+					// A target that keeps failing is dropped too, so it cannot hold up the others.
+					DeleteTargetFromEventList(sTarget);
+					Thread.Sleep(500);
 				}
 			}
 		}

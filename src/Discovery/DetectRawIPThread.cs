@@ -395,18 +395,20 @@ namespace MelsaVex.Discovery
                 {
                     ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Debug, "DiscoveryEngine.AMTQuery ", "AMT Connection Failed on {0}", ip);
                 }
-                //need disconnect in any time, for winodws service mdoe the connection in manageStack is not stable, 
-                //so still need disconnect .
-                if (amtComputer1.State == AmtSystemObjState.Connected)
-                {
-                    amtComputer1.Disconnect();
-                }
-
             }
             catch (Exception exp)
             {                
                 ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Error, "DiscoveryEngine.AMTQuery", "{0}", exp.Message);
                 return false;
+            }
+            finally
+            {
+                //need disconnect in any time, for winodws service mdoe the connection in manageStack is not stable, 
+                //so still need disconnect, also after a failed fetch or an exception.
+                if (amtComputer1 != null && amtComputer1.State == AmtSystemObjState.Connected)
+                {
+                    amtComputer1.Disconnect();
+                }
             }
             return ret;
         }

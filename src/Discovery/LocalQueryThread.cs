@@ -248,6 +248,9 @@ namespace MelsaVex.Discovery
 					ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Error,
 						"LocalQueryThread.DoWork",
 						"Some unhandled exception: {0}", e.Message);
+					// A failing pass waits 30 seconds too, or less when a refresh is asked for.
+					for (int i = 0; i < 60 && !m_bRefreshLocal && HostInfoMgrThread.GetRunningState(); i ++)
+						Thread.Sleep(500);
 				}
 
 			}
