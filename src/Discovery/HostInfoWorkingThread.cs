@@ -27,7 +27,7 @@ namespace MelsaVex.Discovery
         string m_sMac;
         string m_sUser;
         string m_sPwd;
-        TestContext m_contxt;
+        WmiConnectContext m_contxt;
         string m_sScope;
         string LocalHostName = string.Empty;
 
@@ -36,7 +36,7 @@ namespace MelsaVex.Discovery
       #endregion
 
         #region HostInfoWorkingThread
-        public HostInfoWorkingThread(string sIP, string sMac, string sUser, string sPwd, TestContext contxt, string sScope)
+        public HostInfoWorkingThread(string sIP, string sMac, string sUser, string sPwd, WmiConnectContext contxt, string sScope)
         {
             m_sIP = sIP;
             m_sMac = sMac;

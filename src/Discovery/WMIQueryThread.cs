@@ -41,7 +41,7 @@ namespace MelsaVex.Discovery
             
             while (HostInfoMgrThread.GetRunningState()) 
             {
-                TestContext context = null;
+                WmiConnectContext context = null;
                 try
                 {
                     EndpointDataCache dataCache = EndpointDataCache.GetDataCache();
@@ -87,7 +87,7 @@ namespace MelsaVex.Discovery
                     //Then we use account creterion to connect all WMI target
                     options.Username = m_sCurrentIP + "\\" + m_sUser;
                     options.Password = m_sPwd;
-                    context = new TestContext();
+                    context = new WmiConnectContext();
                     context.scConnect = GetManagementScope(m_sCurrentIP, m_sScopes[0], options);
                     context.regConnect = GetManagementScope(m_sCurrentIP, m_sScopes[1], options);
                     context.sc2Connect = GetManagementScope(m_sCurrentIP, m_sScopes[2], options);
@@ -250,7 +250,7 @@ namespace MelsaVex.Discovery
         /// Releases the scopes and the sub thread slots so the next target starts with fresh
         /// connections; safe to call with a null context from the catch block.
         /// </summary>
-        static void ClearWMIConn(TestContext contxt)
+        static void ClearWMIConn(WmiConnectContext contxt)
         {
             HostInfoMgrThread.m_arrInnerThreads[3] = null;
             HostInfoMgrThread.m_arrInnerThreads[4] = null;
@@ -282,7 +282,7 @@ namespace MelsaVex.Discovery
         /// All out values are reset first, so a failed or partial query never leaves data from the
         /// previous machine. Returns true only when every query ran without an exception.
         /// </summary>
-        public static bool GetHostInfoViaWMI(TestContext m_contxt, string IP, ref string HostName, ref string OSInfo, ref string Mac, ref ushort OSInfoMajorVer, ref ushort OSInfoMinorVer, ref bool bBattery, ref string UUID, ref string ipConfig,
+        public static bool GetHostInfoViaWMI(WmiConnectContext contxt, string IP, ref string HostName, ref string OSInfo, ref string Mac, ref ushort OSInfoMajorVer, ref ushort OSInfoMinorVer, ref bool bBattery, ref string UUID, ref string ipConfig,
             ref bool bIsAmtSupport, ref string ChassisTypes)
         {
             HostName = "";
@@ -310,10 +310,10 @@ namespace MelsaVex.Discovery
             string osVersion = string.Empty;
             try
             {
-                m_contxt.cimv2Connect.Connect();
+                contxt.cimv2Connect.Connect();
 
                 query = new ObjectQuery("SELECT * FROM Win32_OperatingSystem");
-                mos = new ManagementObjectSearcher(m_contxt.cimv2Connect, query);
+                mos = new ManagementObjectSearcher(contxt.cimv2Connect, query);
                 foreach (ManagementObject queryObj in mos.Get())
                 {
                     OSInfo = (string)queryObj["Caption"];
@@ -338,7 +338,7 @@ namespace MelsaVex.Discovery
                 // once for C# and once more for WQL.
                 string command = "SELECT SerialNumber FROM Win32_PhysicalMedia WHERE Tag='\\\\\\\\.\\\\PHYSICALDRIVE" + diskIndex.ToString() + "'";
                 ObjectQuery queryPhyMedia = new ObjectQuery(command);
-                ManagementObjectSearcher mosPhyMedia = new ManagementObjectSearcher(m_contxt.cimv2Connect, queryPhyMedia);
+                ManagementObjectSearcher mosPhyMedia = new ManagementObjectSearcher(contxt.cimv2Connect, queryPhyMedia);
                 foreach (ManagementObject queryObj in mosPhyMedia.Get())
                 {
                     if (queryObj["SerialNumber"] != null)
@@ -356,7 +356,7 @@ namespace MelsaVex.Discovery
                 }
 
                 query = new ObjectQuery("SELECT Caption FROM Win32_ComputerSystem");
-                mos = new ManagementObjectSearcher(m_contxt.cimv2Connect, query);
+                mos = new ManagementObjectSearcher(contxt.cimv2Connect, query);
 
                 //Get real computer name, with IP address we get DHCP name, with DHCP name, we can gain access to other WMI class even Win32_Battery
                 foreach (ManagementObject queryObj in mos.Get())
@@ -365,7 +365,7 @@ namespace MelsaVex.Discovery
                 }
 
                 query = new ObjectQuery("SELECT * FROM Win32_Battery");
-                mos = new ManagementObjectSearcher(m_contxt.cimv2Connect, query);
+                mos = new ManagementObjectSearcher(contxt.cimv2Connect, query);
 
                 // Check if there're any batteries; all laptops should have batteries
                 foreach (ManagementObject queryObj in mos.Get())
@@ -377,7 +377,7 @@ namespace MelsaVex.Discovery
                 }
 
                 query = new ObjectQuery("SELECT IPAddress, MACAddress FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = true");
-                mos = new ManagementObjectSearcher(m_contxt.cimv2Connect, query);
+                mos = new ManagementObjectSearcher(contxt.cimv2Connect, query);
                 System.Array ipAddrs;
                 string mac;
                 foreach (ManagementObject queryObj in mos.Get())
@@ -404,7 +404,7 @@ namespace MelsaVex.Discovery
                 }
 
                 query = new ObjectQuery("SELECT UUID FROM Win32_ComputerSystemProduct");
-                mos = new ManagementObjectSearcher(m_contxt.cimv2Connect, query);
+                mos = new ManagementObjectSearcher(contxt.cimv2Connect, query);
                 foreach (ManagementObject queryObj in mos.Get())
                 {
                     UUID = (string)queryObj["UUID"];
@@ -416,7 +416,7 @@ namespace MelsaVex.Discovery
                 UUID += "$" + physicalType.ToUpper();
 
                 query = new ObjectQuery("SELECT ChassisTypes FROM Win32_SystemEnclosure");
-                mos = new ManagementObjectSearcher(m_contxt.cimv2Connect, query);
+                mos = new ManagementObjectSearcher(contxt.cimv2Connect, query);
                 System.Array chassisTypesSet;
                 foreach (ManagementObject queryObj in mos.Get())
                 {
@@ -437,10 +437,10 @@ namespace MelsaVex.Discovery
                     break;
                 }
 
-                if (m_contxt.regConnect != null)
+                if (contxt.regConnect != null)
                 {
-                    m_contxt.regConnect.Connect();
-                    RegistryRemote reg = new RegistryRemote(m_contxt.regConnect);
+                    contxt.regConnect.Connect();
+                    RegistryRemote reg = new RegistryRemote(contxt.regConnect);
                     reg.Connect();
                     string isAmtSupport = reg.GetValue(
                     baseKey.HKEYLOCALMACHINE,

@@ -18,8 +18,8 @@ using MelsaVex.Helper.Logger;
 
 namespace MelsaVex.Discovery
 {
-    // sub inner thread for wmi scope connect
-    public class TestContext
+    // wmi scope connections of one target, opened by its WmiConnectThreads
+    public class WmiConnectContext
     {
         // scope connection for DEFAULT:StdRegProv
         public System.Management.ManagementScope regConnect;
@@ -43,7 +43,7 @@ namespace MelsaVex.Discovery
 
         public int nTag = 9494;
 
-        public TestContext()
+        public WmiConnectContext()
         {
             RegWmiConnectInst = null;
             ScWmiConnectInst = null;
@@ -59,7 +59,7 @@ namespace MelsaVex.Discovery
         string m_sUser;
         string m_sPwd;
         
-        TestContext m_contxt;
+        WmiConnectContext m_contxt;
         string m_sScope;
 
         int m_nHvPresent;
@@ -68,7 +68,7 @@ namespace MelsaVex.Discovery
         /// The scope name selects which ManagementScope in contxt is connected. That scope must
         /// already be built before this thread starts.
         /// </summary>
-        public WmiConnectThread(string sIP, string sUser, string sPwd, TestContext contxt, string sScope)
+        public WmiConnectThread(string sIP, string sUser, string sPwd, WmiConnectContext contxt, string sScope)
         {
             m_sIP   = sIP;
             m_sUser = sUser;
