@@ -326,7 +326,7 @@ namespace MelsaVex {
         /// queries each machine twice.
         /// </summary>
         public ArrayList GetRuleUnsupportList(ComplianceRuleType type) {
-            ArrayList warningList = new ArrayList();
+            ArrayList unsupportList = new ArrayList();
             lock (lockThis) {
                 if (complianceRules.ContainsKey(type)) {
                     // Get rule.
@@ -339,7 +339,7 @@ namespace MelsaVex {
                             try {
                                 ComplianceRuleLevel levelForEachMachine = rule.Check(machineId);
                                 if (levelForEachMachine == ComplianceRuleLevel.NotSupport) {
-                                    warningList.Add(info.baseInfo);
+                                    unsupportList.Add(info.baseInfo);
                                 }
                             } catch (Exception e) {
                                 ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Warning, "ComplianceRuleEngine", "GetRuleUnsupportList Failed: {0}:{1}", type.ToString(), e.Message);
@@ -348,7 +348,7 @@ namespace MelsaVex {
                     }
                 }
             }
-            return warningList;
+            return unsupportList;
         }
     }
 }

@@ -44,7 +44,7 @@ namespace MelsaVex
         private static InventoryQueryEngine         inventoryQuery          = null;
         private static string                       LocalHostName           = String.Empty;
         private static ManualResetEvent             mevent                  = new ManualResetEvent(false);
-        private static ComplianceRuleEngine         m_ComlianceRuleEngine   = null;
+        private static ComplianceRuleEngine         m_ComplianceRuleEngine  = null;
         private static bool                         m_bNeedChangeRuleLevel  = false;
         private static DateTime                     m_dtLatestChangeofCache = DateTime.Now;
         private static DateTime                     m_dtLatestChangeofClient = DateTime.Now;
@@ -286,7 +286,7 @@ namespace MelsaVex
                 {
                     // arguments container of change event
                     ComplianceRuleLevelChangeArgs levelArgs;
-                    ComplianceRuleLevel prevRuleLevel;
+                    ComplianceRuleLevel newRuleLevel;
 
                     // All of this work runs only when the cache reports a new change time.
                     // Watchdog filtering and the feature set check below run on every pass.
@@ -296,11 +296,11 @@ namespace MelsaVex
                         ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Debug, "QueryEngine ", "FoundUpdate");
                         levelArgs = new ComplianceRuleLevelChangeArgs();
                         #region Evaluate Compliance Rule level
-                        prevRuleLevel = EvaluateComplianceRuleLevel();
-                        if (prevRuleLevel != m_CurrentComplianceRuleLevel)
+                        newRuleLevel = EvaluateComplianceRuleLevel();
+                        if (newRuleLevel != m_CurrentComplianceRuleLevel)
                         {
                             m_bNeedChangeRuleLevel = true;
-                            m_CurrentComplianceRuleLevel = prevRuleLevel;
+                            m_CurrentComplianceRuleLevel = newRuleLevel;
                         }
 
                         // The pending flag stays set until a compliance handler exists, so a
@@ -383,7 +383,7 @@ namespace MelsaVex
             clientBinding = new WSHttpBinding(SecurityMode.Message);
 
             LocalHostName = System.Net.Dns.GetHostName();
-            m_ComlianceRuleEngine = ComplianceRuleEngine.GetEngine();
+            m_ComplianceRuleEngine = ComplianceRuleEngine.GetEngine();
             m_dtInstallTime = GetInstallationTime();
             // An installation time in the future is clamped to now. Otherwise every current
             // message would count as out of date.
@@ -991,14 +991,14 @@ namespace MelsaVex
         public static ComplianceRuleLevel EvaluateComplianceRuleLevel()
         {
             ComplianceRuleLevel worstRule = ComplianceRuleLevel.Gray;
-            ArrayList machines = m_ComlianceRuleEngine.GetAllClients();
+            ArrayList machines = m_ComplianceRuleEngine.GetAllClients();
 
             foreach (EndpointDataInfo machine in machines)
             {
                 String machineID = machine.baseInfo.machineId;
                 for (Int32 type = 1; type <= 5; type++)
                 {
-                    ComplianceRuleLevel level = m_ComlianceRuleEngine.GetRuleLevel(machineID, (ComplianceRuleType)type);
+                    ComplianceRuleLevel level = m_ComplianceRuleEngine.GetRuleLevel(machineID, (ComplianceRuleType)type);
                     worstRule = ((Int32)level) > ((Int32)worstRule) ? level : worstRule;
                 }
 

@@ -27,20 +27,20 @@ namespace MelsaVex.Compliance
 
         public void Load()
         {
-            object bBCheckEnabled = Helper.Setting.RegistrySettingMethod.GetValue(RegistrySettingCatalog.ComplianceRule,
+            object oValue = Helper.Setting.RegistrySettingMethod.GetValue(RegistrySettingCatalog.ComplianceRule,
                                                                             this.GetType().Name,
                                                                             ComplianceRuleSubkey.BackupCheckEnabled);
-            if (bBCheckEnabled != null)
+            if (oValue != null)
             {
                 // Only the strings "true" or "false" in any case are taken; anything else keeps
                 // the default of true.
-                if (bBCheckEnabled.ToString().ToUpper() == "TRUE" || bBCheckEnabled.ToString().ToUpper() == "FALSE")
+                if (oValue.ToString().ToUpper() == "TRUE" || oValue.ToString().ToUpper() == "FALSE")
                 {
-                    if (bBCheckEnabled.ToString().Length > 0)
+                    if (oValue.ToString().Length > 0)
                     {
                         // The direct string cast throws if the registry value is a non-string type
                         // whose text reads true or false.
-                        bBackupCheckEnabled = bool.Parse((string)bBCheckEnabled);
+                        bBackupCheckEnabled = bool.Parse((string)oValue);
                     }
                 }
             }

@@ -39,7 +39,7 @@ namespace MelsaVex.DataCache
             string iSBHUMWFolder = System.IO.Path.GetDirectoryName(iSBHUMWPath);
 
             string currentUser = ISBNHUUtility.GetCurrentLogonUserNameInLower() + fileName;
-            string currentUserFileName = @"\" + FormatUsernametpFilename(currentUser);
+            string currentUserFileName = @"\" + FormatUsernameToFilename(currentUser);
             fileName = iSBHUMWFolder + currentUserFileName;
             LoadHeaderHandler += new HeaderHandler(LoadHeader);
             Load();
@@ -51,7 +51,7 @@ namespace MelsaVex.DataCache
         /// </summary>
         /// <param name="strInputUsername"></param>
         /// <returns></returns>
-        public static string FormatUsernametpFilename(String strInputUsername)
+        public static string FormatUsernameToFilename(String strInputUsername)
         {
             //username can't be null or empty
             if (string.IsNullOrEmpty(strInputUsername))
@@ -904,7 +904,7 @@ namespace MelsaVex.DataCache
             }
             return queryCode;
         }
-        internal void SavaDataField(String machineID,
+        internal void SaveDataField(String machineID,
                                                                 String inventoryType,
                                                                 String dataField,
                                                                 String dataValue)

@@ -147,9 +147,9 @@ namespace MelsaVex.Discovery
             {
                 ISBNHUInventory queryClient = ISBNHUInventory.GetInventory();
                 ArrayList inventoryTypes = new ArrayList();
-                EndpointDataCache endpointDataChache = EndpointDataCache.GetDataCache();
+                EndpointDataCache endpointDataCache = EndpointDataCache.GetDataCache();
                 string itdClientVersion = (string)context.GetProperty("Version");
-                endpointDataChache.SetEndpointDataInfo(ref vproInfo);
+                endpointDataCache.SetEndpointDataInfo(ref vproInfo);
                 InventoryQueryResult eResult = queryClient.EnumerateInventoryTypes(context, ref inventoryTypes);
 
                 if (eResult == InventoryQueryResult.Success)
@@ -163,12 +163,12 @@ namespace MelsaVex.Discovery
 
                         if (eResult == InventoryQueryResult.ProviderNotExist || eResult == InventoryQueryResult.NotSupport)
                             continue;
-                        endpointDataChache.SaveInventoryData(vproInfo.machineId, sType, rInventory);
+                        endpointDataCache.SaveInventoryData(vproInfo.machineId, sType, rInventory);
                     }
 
                     if (!string.IsNullOrEmpty(itdClientVersion))
                     {
-                        endpointDataChache.SavaDataField(vproInfo.machineId,MelsaVex.Helper.Constant.InventoryTypeConstant.VPRO,MelsaVex.Helper.Constant.DataFieldConstant.Version,itdClientVersion);
+                        endpointDataCache.SaveDataField(vproInfo.machineId,MelsaVex.Helper.Constant.InventoryTypeConstant.VPRO,MelsaVex.Helper.Constant.DataFieldConstant.Version,itdClientVersion);
                     }
                 }
 
@@ -322,8 +322,8 @@ namespace MelsaVex.Discovery
                             machineID = machineID + "$" + httmpHW[DataFieldConstant.PT_MEDIA_SERIALNUMBERS].ToString().ToUpper();
                             machineID = machineID.Replace("(NOT SPECIFIED);","");
                             string chassis = "(" + (httmpHW[DataFieldConstant.ChassisTypes] ?? string.Empty).ToString() + ")";
-                            bool b = httmpHW[DataFieldConstant.PT_PORTABLE_BATTERY_Present].ToString().ToUpper() == "TRUE";
-                            bool hasBattery = ISBNHUUtility.IsLaptop(chassis, b);
+                            bool batteryPresent = httmpHW[DataFieldConstant.PT_PORTABLE_BATTERY_Present].ToString().ToUpper() == "TRUE";
+                            bool isLaptop = ISBNHUUtility.IsLaptop(chassis, batteryPresent);
                             string sku = string.Empty;
                             if (null != httmpGT && httmpGT[DataFieldConstant.AMT_SKU] != null)
                             {
@@ -338,7 +338,7 @@ namespace MelsaVex.Discovery
                             info.amtSku = AmtSkuParse(sku);
                             info.itdSvrErrorCode = serverErrorCode;
                             info.isOnline = true;
-                            info.machineType = hasBattery ? MelsaVex.DataCache.EndpointType.Laptop :
+                            info.machineType = isLaptop ? MelsaVex.DataCache.EndpointType.Laptop :
                                 MelsaVex.DataCache.EndpointType.Desktop; //default desktop
                             Hashtable httmpAMTSystem = (Hashtable)ht2[InventoryTypeConstant.AMTSystem];
                             if (null != httmpAMTSystem)
@@ -490,13 +490,13 @@ namespace MelsaVex.Discovery
             }
             if (ht.Contains(DataFieldConstant.MachineID) && ht[DataFieldConstant.MachineID] != null)
             {
-                string value1 = ht[DataFieldConstant.MachineID].ToString();
-                if (value1 == string.Empty)
+                string machineId = ht[DataFieldConstant.MachineID].ToString();
+                if (machineId == string.Empty)
                 {
                     return false;
                 }
 
-                vproInfo.machineId = value1.Contains("00000000-0000-0000-0000-000000000000") ? vproInfo.macAddress : value1;
+                vproInfo.machineId = machineId.Contains("00000000-0000-0000-0000-000000000000") ? vproInfo.macAddress : machineId;
             }
             else
             {
@@ -505,12 +505,12 @@ namespace MelsaVex.Discovery
 
             if (ht.Contains(DataFieldConstant.OS) && ht[DataFieldConstant.OS] != null)
             {
-                string value2 = ht[DataFieldConstant.OS].ToString();
-                if (value2 == string.Empty)
+                string os = ht[DataFieldConstant.OS].ToString();
+                if (os == string.Empty)
                 {
                     return false;
                 }
-                vproInfo.os = value2;
+                vproInfo.os = os;
             }
             else
             {
@@ -520,12 +520,12 @@ namespace MelsaVex.Discovery
             bool isBattery = false;
             if(ht.Contains(DataFieldConstant.Battery)&&ht[DataFieldConstant.Battery]!=null)
             {
-                string value3=ht[DataFieldConstant.Battery].ToString();
-                if(value3==string.Empty)
+                string battery=ht[DataFieldConstant.Battery].ToString();
+                if(battery==string.Empty)
                 {
                     return false;
                 }
-                isBattery = string.Compare(value3, "true", true) == 0;
+                isBattery = string.Compare(battery, "true", true) == 0;
                 vproInfo.machineType = isBattery ? EndpointType.Laptop : EndpointType.Desktop;
             }else{
                 return false;
@@ -533,10 +533,10 @@ namespace MelsaVex.Discovery
 
             if(ht.Contains(DataFieldConstant.ChassisTypes)&&ht[DataFieldConstant.ChassisTypes]!=null)
             {
-                string value4=ht[DataFieldConstant.ChassisTypes].ToString();
-                if(value4!=string.Empty)
+                string chassisTypes=ht[DataFieldConstant.ChassisTypes].ToString();
+                if(chassisTypes!=string.Empty)
                 {
-                    bool isLaptop=ISBNHUUtility.IsLaptop(value4, isBattery);
+                    bool isLaptop=ISBNHUUtility.IsLaptop(chassisTypes, isBattery);
                     vproInfo.machineType = isLaptop ? EndpointType.Laptop : EndpointType.Desktop;
                 }
             }

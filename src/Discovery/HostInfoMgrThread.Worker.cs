@@ -753,8 +753,8 @@ namespace MelsaVex.Discovery
         public static void RefreshGatewayInfo()
         {
             m_lstGw.Clear();
-            NetworkInterface[] OneIntroArr = NetworkInterface.GetAllNetworkInterfaces();
-            foreach (NetworkInterface OneInterface in OneIntroArr)
+            NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
+            foreach (NetworkInterface OneInterface in interfaces)
             {
                 IPInterfaceProperties InterProps = OneInterface.GetIPProperties();
                 // Get addresses assigned to this interface.

@@ -304,7 +304,7 @@ namespace MelsaVex.Discovery
 
             ObjectQuery query;
             ManagementObjectSearcher mos;
-            string physicalType = string.Empty;
+            string diskSerial = string.Empty;
             int diskIndex = 0;
             string diskName = string.Empty;
             string osVersion = string.Empty;
@@ -343,15 +343,15 @@ namespace MelsaVex.Discovery
                 {
                     if (queryObj["SerialNumber"] != null)
                     {
-                        physicalType = queryObj["SerialNumber"].ToString();
+                        diskSerial = queryObj["SerialNumber"].ToString();
                         // Because in Vista and Win7 (OS version 6.0 and 6.1), the obtained serial number is a byte string
-                        if ((osVersion.StartsWith("6.0.") || osVersion.StartsWith("6.1.")) && physicalType.Length == 40)
+                        if ((osVersion.StartsWith("6.0.") || osVersion.StartsWith("6.1.")) && diskSerial.Length == 40)
                         {
-                            physicalType = MelsaVex.Helper.Utility.ISBNHUUtility.ByteStringToString(physicalType);
+                            diskSerial = MelsaVex.Helper.Utility.ISBNHUUtility.ByteStringToString(diskSerial);
                         }
                         // A trailing ';' separates the disk serial from the rest of the composite
                         // ID.
-                        physicalType = physicalType.Trim() + ";";
+                        diskSerial = diskSerial.Trim() + ";";
                     }
                 }
 
@@ -413,7 +413,7 @@ namespace MelsaVex.Discovery
 
                 // The ID becomes UUID plus "$" plus the upper-cased disk serial, e.g.
                 // "<UUID>$ABC123;", so an empty serial leaves only "<UUID>$".
-                UUID += "$" + physicalType.ToUpper();
+                UUID += "$" + diskSerial.ToUpper();
 
                 query = new ObjectQuery("SELECT ChassisTypes FROM Win32_SystemEnclosure");
                 mos = new ManagementObjectSearcher(contxt.cimv2Connect, query);
