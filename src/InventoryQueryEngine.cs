@@ -564,8 +564,7 @@ namespace MelsaVex
             }
             inventoryTypes.Clear();
 
-            InventoryQueryResult result = dataCache.EnumerateInventoryTypes(machineId, ref inventoryTypes);
-            return result;
+            return dataCache.EnumerateInventoryTypes(machineId, ref inventoryTypes);
         }
 
         /// <summary>
@@ -579,8 +578,7 @@ namespace MelsaVex
             }
             dataFields.Clear();
 
-            InventoryQueryResult result = dataCache.EnumerateDataFields(machineId, inventoryType, ref dataFields);
-            return result;
+            return dataCache.EnumerateDataFields(machineId, inventoryType, ref dataFields);
         }
 
         /// <summary>
@@ -594,8 +592,7 @@ namespace MelsaVex
             }
             inventoryValue.Clear();
 
-            InventoryQueryResult result = dataCache.QueryInventoryType(machineId, inventoryType, ref inventoryValue);
-            return result;
+            return dataCache.QueryInventoryType(machineId, inventoryType, ref inventoryValue);
         }
 
         /// <summary>
@@ -606,8 +603,7 @@ namespace MelsaVex
         {
             dataValue = "";
 
-            InventoryQueryResult result = dataCache.QueryDataField(machineId, inventoryType, dataField, ref dataValue);
-            return result;
+            return dataCache.QueryDataField(machineId, inventoryType, dataField, ref dataValue);
         }
 
         public Boolean IsMessageAcknowledged(String machineId, MessageType type, UInt64 msgid)
@@ -999,7 +995,7 @@ namespace MelsaVex
                 for (Int32 type = 1; type <= 5; type++)
                 {
                     ComplianceRuleLevel level = m_ComplianceRuleEngine.GetRuleLevel(machineID, (ComplianceRuleType)type);
-                    worstRule = ((Int32)level) > ((Int32)worstRule) ? level : worstRule;
+                    worstRule = level > worstRule ? level : worstRule;
                 }
 
                 // Checked after each machine, so later machines are skipped once Red is

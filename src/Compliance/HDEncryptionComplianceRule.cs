@@ -21,8 +21,7 @@ namespace MelsaVex.Compliance
         public ComplianceRuleLevel Check(string machineId)
         {
             // Always Gray: this rule never rates a machine.
-            ComplianceRuleLevel level = ComplianceRuleLevel.Gray;
-            return level;
+            return ComplianceRuleLevel.Gray;
         }
         #endregion
 

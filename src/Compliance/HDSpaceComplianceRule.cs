@@ -57,10 +57,10 @@ namespace MelsaVex.Compliance {
                     try {
                         // A non-integer value is logged and leaves Gray. An
                         // OverflowException is not caught here; it reaches the engine's catch.
-                        double ret = int.Parse(percentFreeSpace);
+                        int freeSpace = int.Parse(percentFreeSpace);
                         // Strictly below the threshold fails: with a threshold of 20, a value of
                         // 20 is Green and 19 is Red.
-                        if (ret < hdPercentFreeSpace) {
+                        if (freeSpace < hdPercentFreeSpace) {
                             level = ComplianceRuleLevel.Red;
                         } else {
                             level = ComplianceRuleLevel.Green;

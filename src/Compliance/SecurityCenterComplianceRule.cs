@@ -488,10 +488,8 @@ namespace MelsaVex.Compliance
                             eResult = ComplianceRuleLevel.Yellow;
                             break;
                         case AmtErrorCode.MEDisabled_FW_UPDATING:
-                            eResult = eResult;
                             break;
                         case AmtErrorCode.InvalidValue:
-                            eResult = eResult;
                             break;
                         case AmtErrorCode.MEDisabled_BAD_CONFIGURATION:
                             eResult = ComplianceRuleLevel.Red;

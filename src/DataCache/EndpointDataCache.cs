@@ -307,15 +307,13 @@ namespace MelsaVex.DataCache
             {
                 foreach (EndpointDataInfo activeClient in endpointDataList)
                 {
-                    EndpointDataInfo machineDetailInfoTmp;
                     //Shallow copy for inventories not reference type ,callee may change it in future
-                    machineDetailInfoTmp = new EndpointDataInfo();
-                    machineDetailInfoTmp.baseInfo = activeClient.baseInfo;
-                    machineDetailInfoTmp.msgrecord = activeClient.msgrecord;
-                    machineDetailInfoTmp.LatestChangeAt = activeClient.LatestChangeAt;
-                    machineDetailInfoTmp.LatestITDNotificationAt = activeClient.LatestITDNotificationAt;
-                    machineDetailInfoTmp.DataSource = activeClient.DataSource;
-                    EndpointDataInfo machineDetailInfo = machineDetailInfoTmp;
+                    EndpointDataInfo machineDetailInfo = new EndpointDataInfo();
+                    machineDetailInfo.baseInfo = activeClient.baseInfo;
+                    machineDetailInfo.msgrecord = activeClient.msgrecord;
+                    machineDetailInfo.LatestChangeAt = activeClient.LatestChangeAt;
+                    machineDetailInfo.LatestITDNotificationAt = activeClient.LatestITDNotificationAt;
+                    machineDetailInfo.DataSource = activeClient.DataSource;
                     //inventory deep copy
                     foreach (DictionaryEntry entry in activeClient.inventories)
                     {
@@ -947,9 +945,8 @@ namespace MelsaVex.DataCache
                     else
                     {
                         bNeedSave = true;
-                        Hashtable dataFieldValue = new Hashtable();
-                        dataFieldValue.Add(dataField, dataValue);
-                        Hashtable inventory = dataFieldValue;
+                        Hashtable inventory = new Hashtable();
+                        inventory.Add(dataField, dataValue);
                         endpoint.inventories.Add(inventoryType, inventory);
                     }
                     ISBNHULogger.GetLogger().Log(ISBNHULogLevel.DetailInfo, "DataCache.SaveInventoryData",

@@ -71,12 +71,12 @@ namespace MelsaVex.Discovery
 					else
 					{
 						InventoryQueryContext context = new InventoryQueryContext();
-						context.AddProperty(QueryContextContant.HostName, (object)sTarget);
+						context.AddProperty(QueryContextContant.HostName, sTarget);
 						context.AddProperty(QueryContextContant.Local, false.ToString());
 						context.AddProperty(QueryContextContant.IsQueryFromService, true.ToString());
-						context.AddProperty(QueryContextContant.Password, (object)sPwd);
-						context.AddProperty(QueryContextContant.UserName, (object)sUser);
-						context.AddProperty(QueryContextContant.IP, (object)sTarget);
+						context.AddProperty(QueryContextContant.Password, sPwd);
+						context.AddProperty(QueryContextContant.UserName, sUser);
+						context.AddProperty(QueryContextContant.IP, sTarget);
 
 						// not local, verify it whether is a V100+ managed SYS
 						// every time should do presense verification once

@@ -53,11 +53,10 @@ namespace MelsaVex.Discovery
                     int nPlatformSku = 0;
 
                     int nHvPresent = PresenceHelper.GetHelper().CheckPresenceEx(IP, ref bRegistered, ref sVer, ref nPlatformSku);
-                    bool bHvPresent = (nHvPresent == 0 || nHvPresent == -2) ? true : false;
+                    bool bHvPresent = (nHvPresent == 0 || nHvPresent == -2);
                     if (bHvPresent)
                     {
-                        UInt32 UIP = (uint)IPAddress.Parse(m_sIP).Address;
-                        HostInfoMgrThread.m_uIPJustFoundVPro = UIP;
+                        HostInfoMgrThread.m_uIPJustFoundVPro = (uint)IPAddress.Parse(m_sIP).Address;
                     }
 
                     ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Debug, "DetectRawIPThread.DoWork", "In Thread: {0}, IP: {1}, After CheckPresence, nHvPresent: {2}, bHvPresent: {3}",
@@ -276,7 +275,7 @@ namespace MelsaVex.Discovery
                 if (context.GetProperty(QueryContextContant.VProPresence) != null)
                     serverErrorCode = (int)context.GetProperty(QueryContextContant.VProPresence);
                 AmtProvUtility.CheckAmtAccount(ref user, ref pwd);
-                amtComputer1 = new AmtSystem(host, int.Parse("16992"),
+                amtComputer1 = new AmtSystem(host, 16992,
                     user, pwd, false, false);
                 amtComputer1.UseTls = false;
                 amtComputer1.WsManSupport = true;
@@ -462,8 +461,7 @@ namespace MelsaVex.Discovery
 
             if (ht.Contains(DataFieldConstant.HostName) &&  ht[DataFieldConstant.HostName] != null)
             {
-                string value = (string)ht[DataFieldConstant.HostName].ToString();
-                vproInfo.hostName = value;
+                vproInfo.hostName = ht[DataFieldConstant.HostName].ToString();
             }
             else
             {

@@ -287,7 +287,7 @@ namespace MelsaVex.Discovery
             {
                 // The stored UInt32 is widened to long for IPAddress, so it must use the same byte
                 // order as the m_RawIPs keys for the duplicate check below to match.
-                IPAddress ipObj = new IPAddress((long)m_uIPJustFoundVPro);
+                IPAddress ipObj = new IPAddress(m_uIPJustFoundVPro);
                 vProIPLst.Insert(vProIPLst.Count, ipObj.ToString());
             }
             Monitor.Enter(m_SyncRawIPs);
@@ -297,7 +297,7 @@ namespace MelsaVex.Discovery
                 {
                     if (0 == kv.Value.VProPresent || -2 == kv.Value.VProPresent)
                     {
-                        if (kv.Key != (long)m_uIPJustFoundVPro)
+                        if (kv.Key != m_uIPJustFoundVPro)
                         {
                             vProIPLst.Insert(vProIPLst.Count, kv.Value.IP);
                         }
@@ -378,7 +378,7 @@ namespace MelsaVex.Discovery
                 return true;
             }
             IPAddress curIPObj = IPAddress.Parse(sCurIP);
-            IPAddress targetIPObj = new IPAddress((long)0);
+            IPAddress targetIPObj = new IPAddress(0);
             bRefresh = true;
             bool bTargetInited = false;
             foreach (KeyValuePair<long, string> kv in PendingIPs)

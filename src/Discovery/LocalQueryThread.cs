@@ -103,14 +103,14 @@ namespace MelsaVex.Discovery
 
 					// check local 
 					InventoryQueryContext context = new InventoryQueryContext();
-					context.AddProperty(QueryContextContant.HostName, (object)sLocalIP);
+					context.AddProperty(QueryContextContant.HostName, sLocalIP);
 					context.AddProperty(QueryContextContant.Local, true.ToString());
 					context.AddProperty(QueryContextContant.IsQueryFromService, true.ToString());
-					context.AddProperty(QueryContextContant.Password, (object)sPwd);
-					context.AddProperty(QueryContextContant.UserName, (object)sUser);
+					context.AddProperty(QueryContextContant.Password, sPwd);
+					context.AddProperty(QueryContextContant.UserName, sUser);
 					// Basic and vPro queries go through the loopback address, while the AMT query
 					// below uses the scanned local IP.
-					context.AddProperty(QueryContextContant.IP, (object)"127.0.0.1");
+					context.AddProperty(QueryContextContant.IP, "127.0.0.1");
 
 					MachineBaseInfo info = new MachineBaseInfo();
 
@@ -174,11 +174,11 @@ namespace MelsaVex.Discovery
 					string sAMTUUID = string.Empty;
 
 					InventoryQueryContext amtContext = new InventoryQueryContext();
-					amtContext.AddProperty(QueryContextContant.Local, (true.ToString()));
-					amtContext.AddProperty(QueryContextContant.IsQueryFromService, (false.ToString()));
-					amtContext.AddProperty(QueryContextContant.Password, (object)sPwd);
-					amtContext.AddProperty(QueryContextContant.UserName, (object)sUser);
-					amtContext.AddProperty(QueryContextContant.IP, (object)sLocalIP);
+					amtContext.AddProperty(QueryContextContant.Local, true.ToString());
+					amtContext.AddProperty(QueryContextContant.IsQueryFromService, false.ToString());
+					amtContext.AddProperty(QueryContextContant.Password, sPwd);
+					amtContext.AddProperty(QueryContextContant.UserName, sUser);
+					amtContext.AddProperty(QueryContextContant.IP, sLocalIP);
 					amtContext.AddProperty(QueryContextContant.VProPresence, nHvPresent);
 
 					if (bQuery)
@@ -199,7 +199,7 @@ namespace MelsaVex.Discovery
 						EndpointDataCache cache = EndpointDataCache.GetDataCache();
 						// Capability is Configured when the SKU says AMT is enabled, NotConfigured when
 						// AMT is supported but not enabled, and NotSupport otherwise.
-						info.amtCapacity = (AMTCapability)(PlatformSKU.IsAmtEnabled(nSku)?((int)AMTCapability.Configured):(DetectRawIPThread.IsAmtSupport(context, ref info.amtSku)?((int)AMTCapability.NotConfigured):((int)AMTCapability.NotSupport)));
+						info.amtCapacity = PlatformSKU.IsAmtEnabled(nSku)?AMTCapability.Configured:(DetectRawIPThread.IsAmtSupport(context, ref info.amtSku)?AMTCapability.NotConfigured:AMTCapability.NotSupport);
 						info.amtPowerState = AMTPowerstate.PowerOn;
 						cache.SetEndpointDataInfo(ref info, (QuerySourceType.vPro | QuerySourceType.AMT));
 						// Cached AMT data is cleared because none was read on this pass.
@@ -212,7 +212,7 @@ namespace MelsaVex.Discovery
 						EndpointDataCache cache = EndpointDataCache.GetDataCache();
 						// Prefers the UUID from the basic query over the AMT one. A successful AMT
 						// query marks the second state true even when the basic query failed.
-						cache.SetEndpointPowerState(String.IsNullOrEmpty(m_sLocalUUID) ? sAMTUUID : m_sLocalUUID, bQuery, bAMTQuery ? true : bQuery);
+						cache.SetEndpointPowerState(String.IsNullOrEmpty(m_sLocalUUID) ? sAMTUUID : m_sLocalUUID, bQuery, bAMTQuery || bQuery);
 					}
 
 					if (!bQuery)
@@ -330,7 +330,6 @@ namespace MelsaVex.Discovery
             {
                 inventory = ISBNHUInventory.GetInventory();
                 // Retrieve the data.
-                ArrayList inventories = new ArrayList();
                 dataCache = EndpointDataCache.GetDataCache();
 
 
@@ -342,7 +341,7 @@ namespace MelsaVex.Discovery
 					// cached data stays in place.
 					if (queryResult != MelsaVex.Provider.QueryProvider.InventoryQueryResult.QUERY_IN_PROGRESS && queryResult != MelsaVex.Provider.QueryProvider.InventoryQueryResult.QUERY_NOT_NEEDED)
 		        {
-					dataCache.SaveInventoryData(info.machineId, ((MelsaVex.Helper.Constant.InventoryTypeConstant.AMTHardwareAsset)), result);
+					dataCache.SaveInventoryData(info.machineId, MelsaVex.Helper.Constant.InventoryTypeConstant.AMTHardwareAsset, result);
 			    }
 			  
                

@@ -274,8 +274,7 @@ namespace MelsaVex.Discovery
 
         public static ManagementScope GetManagementScope(string sIP, string sScope, ConnectionOptions options)
         {
-            ManagementScope conn = new ManagementScope(@"\\" + sIP + @"\root\" + sScope, options);
-            return conn;
+            return new ManagementScope(@"\\" + sIP + @"\root\" + sScope, options);
         }
 
         /// <summary>
