@@ -494,7 +494,7 @@ namespace MelsaVex.Discovery
                     return false;
                 }
 
-                vproInfo.machineId = machineId.Contains("00000000-0000-0000-0000-000000000000") ? vproInfo.macAddress : machineId;
+                vproInfo.machineId = machineId.Contains(HostInfoMgrThread.UUID_EMPTY) ? vproInfo.macAddress : machineId;
             }
             else
             {

@@ -105,7 +105,7 @@ namespace MelsaVex.Discovery
                         Thread th = new Thread(new ThreadStart(connThread.WmiConnect));
                         // Slots 3 to 5 of the shared inner-thread array belong to this loop; the
                         // wait loop below and ClearWMIConn assume exactly these three indexes.
-                        HostInfoMgrThread.m_arrInnerThreads[3 + i] = th;
+                        HostInfoMgrThread.m_arrInnerThreads[HostInfoMgrThread.m_nWmiConnThreadStartIndex + i] = th;
                         th.Start();
                     }
 
@@ -136,7 +136,7 @@ namespace MelsaVex.Discovery
                         hostinfo.hostName = host;
                         // An all-zero UUID gives no unique machine identity, so the MAC that
                         // matched the target IP is used as the ID instead.
-                        hostinfo.machineId = id.Contains("00000000-0000-0000-0000-000000000000") ? mac : id;
+                        hostinfo.machineId = id.Contains(HostInfoMgrThread.UUID_EMPTY) ? mac : id;
                         hostinfo.ipAddress = m_sCurrentIP;
                         hostinfo.macAddress = mac;
                         hostinfo.os = os;
