@@ -261,7 +261,7 @@ namespace MelsaVex.Discovery
 
         public static bool AMTQuery(InventoryQueryContext context, ref string machineID, ref AmtSystem amtComputer)
         {
-            AmtSystem amtComputer1 = null;
+            AmtSystem computer = null;
             bool ret = false;
             try
             {
@@ -275,46 +275,46 @@ namespace MelsaVex.Discovery
                 if (context.GetProperty(QueryContextContant.VProPresence) != null)
                     serverErrorCode = (int)context.GetProperty(QueryContextContant.VProPresence);
                 AmtProvUtility.CheckAmtAccount(ref user, ref pwd);
-                amtComputer1 = new AmtSystem(host, 16992,
+                computer = new AmtSystem(host, 16992,
                     user, pwd, false, false);
-                amtComputer1.UseTls = false;
-                amtComputer1.WsManSupport = true;
-                amtComputer1.AutoFetchCache = false;
-                amtComputer1.LocalConnection = isLocal;
-                amtComputer1.Connect();
-                amtComputer = amtComputer1;
+                computer.UseTls = false;
+                computer.WsManSupport = true;
+                computer.AutoFetchCache = false;
+                computer.LocalConnection = isLocal;
+                computer.Connect();
+                amtComputer = computer;
                 do
                 {
                     System.Threading.Thread.Sleep(100);
-                } while (amtComputer1.State == AmtSystemObjState.Connecting);
-                if (amtComputer1.State == AmtSystemObjState.Connected)
+                } while (computer.State == AmtSystemObjState.Connecting);
+                if (computer.State == AmtSystemObjState.Connected)
                 {
-                    if (!ITDFetchCache(amtComputer1))
+                    if (!ITDFetchCache(computer))
                     {
                         return false;
                     }
                     AMTQueryProvider amt = new AMTQueryProvider();
                     ArrayList lst = new ArrayList();
                     EndpointDataCache dataCache = EndpointDataCache.GetDataCache();
-                    Hashtable ht2 = new Hashtable();
+                    Hashtable amtInventories = new Hashtable();
 
-                    context.AddProperty(QueryContextContant.AMTSystem, amtComputer1);
-                    InventoryQueryResult re2 = amt.EnumerateInventoryTypes(context, ref lst);
-                    if (re2 == InventoryQueryResult.Success)
+                    context.AddProperty(QueryContextContant.AMTSystem, computer);
+                    InventoryQueryResult queryResult = amt.EnumerateInventoryTypes(context, ref lst);
+                    if (queryResult == InventoryQueryResult.Success)
                     {
                         Hashtable ht;
                         foreach (string type in lst)
                         {
                             ht = new Hashtable();
-                            re2 = amt.QueryInventoryType(context, type, ref ht);
-                            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Debug, "DiscoveryEngine.AMTQuery ", "AMT Query type {0} , result = {1}", type, re2.ToString());
-                            if (re2 == InventoryQueryResult.ProviderNotExist || re2 == InventoryQueryResult.NotSupport)
+                            queryResult = amt.QueryInventoryType(context, type, ref ht);
+                            ISBNHULogger.GetLogger().Log(ISBNHULogLevel.Debug, "DiscoveryEngine.AMTQuery ", "AMT Query type {0} , result = {1}", type, queryResult.ToString());
+                            if (queryResult == InventoryQueryResult.ProviderNotExist || queryResult == InventoryQueryResult.NotSupport)
                                 continue;
-                            ht2.Add(type, ht);
+                            amtInventories.Add(type, ht);
                         }
                         //get machine id
-                        Hashtable httmpHW = (Hashtable)ht2[InventoryTypeConstant.AMTHardwareAsset];
-                        Hashtable httmpGT = (Hashtable)ht2[InventoryTypeConstant.AMTGeneralInfo];
+                        Hashtable httmpHW = (Hashtable)amtInventories[InventoryTypeConstant.AMTHardwareAsset];
+                        Hashtable httmpGT = (Hashtable)amtInventories[InventoryTypeConstant.AMTGeneralInfo];
                         if (null != httmpHW)
                         {
                             machineID = httmpHW[DataFieldConstant.PT_COMPUTER_SYSTEM_UUID].ToString().ToUpper();
@@ -339,7 +339,7 @@ namespace MelsaVex.Discovery
                             info.isOnline = true;
                             info.machineType = isLaptop ? MelsaVex.DataCache.EndpointType.Laptop :
                                 MelsaVex.DataCache.EndpointType.Desktop; //default desktop
-                            Hashtable httmpAMTSystem = (Hashtable)ht2[InventoryTypeConstant.AMTSystem];
+                            Hashtable httmpAMTSystem = (Hashtable)amtInventories[InventoryTypeConstant.AMTSystem];
                             if (null != httmpAMTSystem)
                             {
                                 string powerState = httmpAMTSystem[DataFieldConstant.PowerState].ToString();
@@ -380,7 +380,7 @@ namespace MelsaVex.Discovery
                         }
                         if (null != httmpHW || isLocal)//has amt capacity
                         {
-                            foreach (DictionaryEntry entry in ht2)
+                            foreach (DictionaryEntry entry in amtInventories)
                             {
                                 dataCache.SaveInventoryData(machineID, entry.Key.ToString(), (Hashtable)entry.Value);
                             }
@@ -404,9 +404,9 @@ namespace MelsaVex.Discovery
             {
                 //need disconnect in any time, for winodws service mdoe the connection in manageStack is not stable, 
                 //so still need disconnect, also after a failed fetch or an exception.
-                if (amtComputer1 != null && amtComputer1.State == AmtSystemObjState.Connected)
+                if (computer != null && computer.State == AmtSystemObjState.Connected)
                 {
-                    amtComputer1.Disconnect();
+                    computer.Disconnect();
                 }
             }
             return ret;
