@@ -260,18 +260,15 @@ namespace MelsaVex
           HostInfoMgrThread.m_arrInnerThreads[8] = null;
           HostInfoMgrThread.m_arrInnerThreads[9] = null;
 
-          // 20120727, 1
           HostInfoMgrThread.m_arrInnerThreads[0] = new Thread(LocalQueryThread.DoWork);
           HostInfoMgrThread.m_arrInnerThreads[0].Start();
 
           HostInfoMgrThread.m_arrInnerThreads[1] = new Thread(WMIQueryThread.DoWork);
           HostInfoMgrThread.m_arrInnerThreads[1].Start();
 
-          // 20120919, 1
           HostInfoMgrThread.m_arrInnerThreads[2] = new Thread(BalloonEventQueryThread.DoWork);
           HostInfoMgrThread.m_arrInnerThreads[2].Start();
 
-          // 20120810, 1
           NativeMethods.InitScan();
       }
       /// <summary>
@@ -281,10 +278,8 @@ namespace MelsaVex
       {
           HostInfoMgrThread.m_bRun = false;
 
-          // 20120809, 1
           NativeMethods.FinalizeScan();
 
-          // 20130221, 1
           RegistryHelper64.Stop();            
       }
       
@@ -299,7 +294,7 @@ namespace MelsaVex
             // These two events are dropped rather than queued.
             if (Event == ISBNHUEventType.ServiceStopped || Event == ISBNHUEventType.ScWmiOff)
           {
-                return;       // do not insert, wait for timeout anyway  20120815
+                return;       // do not insert, wait for timeout anyway
           }
           
           // find Is there any IP is in current scan range?
@@ -337,7 +332,7 @@ namespace MelsaVex
       
       
       
-        // 20100921,  refresh procedure
+        // refresh procedure
       public void Refresh(string sUser, string sPwd)
       {
           // The same credentials go to all three consumers, so they stay in step after a refresh.
@@ -346,13 +341,11 @@ namespace MelsaVex
           BalloonEventQueryThread.SetPwd( sUser, sPwd);
       }
 
-      // 20120927
       public void RefreshHostInfo()
       {
           HostInfoMgrThread.RefreshHostInfo();
       }
       
-      // 20120727, 1
       public void RefreshLocal()
       {
           LocalQueryThread.RefreshLocal( true);
@@ -369,7 +362,7 @@ namespace MelsaVex
         /// </summary>
         public ArrayList GetSuccessList()
       {
-          // 20120803, 1, maintain only "new" ip in global queues
+          // maintain only "new" ip in global queues
             return HostInfoMgrThread.GetNewList( HostInfoMgrThread.m_lSuccess );
       }
         public ArrayList GetPendingList()
@@ -381,7 +374,7 @@ namespace MelsaVex
             return HostInfoMgrThread.GetNewList( HostInfoMgrThread.m_lFailed );
       }
 
-        // 20120607, 1, AMT 7.0 reflector, get list of reflectoring IPs
+        // AMT 7.0 reflector, get list of reflectoring IPs
         // used in Device tab LABLE_REFLECTOR shows on
       public ArrayList GetReflectorIpList()
       {
